@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Xml;
+using Veldadex.Messages.Data;
+
+namespace Veldadex.Integration
+{
+    public class DnaEvent
+    {
+        public DnaEvent()
+        {
+            Id = "0";
+            Source = 12;
+            SourceName = "VELDADEX";
+            EventTime = DateTime.Now;
+        }
+
+        public string Id { get; set; }
+        public int Source { get; set; }
+        public string SourceName { get; set; }
+        public DateTime EventTime { get; set; }
+        public string Address { get; set; }
+        public string Description { get; set; }
+        public int EventIndex { get; set; }
+        public string HardwareDescription { get; set; }
+        public uint CameraId { get; set; }
+        public int HostMacro { get; set; }
+        public uint PackedAddress { get; set; }
+        public string LastName { get; set; }
+        public string FirstName { get; set; }
+        public int UserId { get; set; }
+        public long CardNumber { get; set; }
+
+        /// <summary>
+        /// With no document, a new one with a DNAEvents root is made; a given document gets this
+        /// event appended under its existing root element.
+        /// </summary>
+        public string AsXml(XmlDocument doc = null)
+        {
+            XmlNode rootNode;
+            if (doc == null)
+            {
+                doc = new XmlDocument();
+                rootNode = doc.CreateElement("DNAEvents");
+                doc.AppendChild(rootNode);
+            } else
+                rootNode = doc.DocumentElement;
+
+            var eventNode = doc.CreateElement("DNAEvent");
+            // Each call adds one DNAEvent child, so repeated calls on one document build a list.
+            rootNode.AppendChild(eventNode);
+
+            XmlUtil.AddSubElement(doc, eventNode, "ID", Id);
+            XmlUtil.AddSubElement(doc, eventNode, "EventIndex", EventIndex);
+            XmlUtil.AddSubElement(doc, eventNode, "Source", Source);
+            XmlUtil.AddSubElement(doc, eventNode, "EventTime", EventTime);
+            XmlUtil.AddSubElement(doc, eventNode, "Address", Address);
+            XmlUtil.AddSubElement(doc, eventNode, "EventDescription", Description);
+            XmlUtil.AddSubElement(doc, eventNode, "HardwareDescription", HardwareDescription);
+            XmlUtil.AddSubElement(doc, eventNode, "HostMacro", HostMacro);
+            XmlUtil.AddSubElement(doc, eventNode, "CameraID", CameraId);
+            XmlUtil.AddSubElement(doc, eventNode, "Packed", PackedAddress);
+            XmlUtil.AddSubElement(doc, eventNode, "LastName", LastName);
+            XmlUtil.AddSubElement(doc, eventNode, "FirstName", FirstName);
+            XmlUtil.AddSubElement(doc, eventNode, "UserID", UserId);
+            XmlUtil.AddSubElement(doc, eventNode, "CardNumber", CardNumber);
+
+            // Returns the whole document's XML, including earlier events already in it.
+            return doc.OuterXml;
+        }
+
+        /// <summary>
+        /// Maps bit flags to codes: bits 0 to 2 give DF, DR, DU and bits 3 to 5 give SF, SR, SU;
+        /// higher bits are ignored.
+        /// </summary>
+        internal string DopClosedSides(byte sides)
+        {
+            var words = new List<string>();
+            // Each mask is compared with its own bit value, so only that bit decides the test.
+            if ((sides & 0x01) == 1)
+                words.Add("DF");
+            if ((sides & 0x02) == 2)
+                words.Add("DR");
+            if ((sides & 0x04) == 4)
+                words.Add("DU");
+
+            if ((sides & 0x08) == 8)
+                words.Add("SF");
+            if ((sides & 0x10) == 16)
+                words.Add("SR");
+
+            if ((sides & 0x20) == 32)
+                words.Add("SU");
+
+            var txt = new StringBuilder();
+
+            // Joins codes with commas and no trailing one, e.g. 0x09 gives "DF,SF"; zero gives an
+            // empty string.
+            for (var i = 0; i < words.Count; i++)
+            {
+                txt.Append(words[i]);
+                if (i < words.Count - 1)
+                    txt.Append(",");
+            }
+
+            return txt.ToString();
+        }
+    }
+}

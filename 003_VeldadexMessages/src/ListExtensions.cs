@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Numerics;
+
+namespace Veldadex.Messages
+{
+    /// <summary>
+    /// List-to-byte-stream extensions
+    /// </summary>
+    public static class ListExtensions
+    {
+        public static void Add(this List<Byte> @this, UInt16 us)
+        {
+            // All the numeric writers use BitConverter, so the byte order is the machine's,
+            // little-endian on usual hosts.
+            @this.AddRange(BitConverter.GetBytes(us));
+        }
+
+        public static void Add(this List<Byte> @this, UInt32 ui)
+        {
+            @this.AddRange(BitConverter.GetBytes(ui));
+        }
+
+        public static void Add(this List<Byte> @this, Int32 i)
+        {
+            @this.AddRange(BitConverter.GetBytes(i));
+        }
+
+        public static void Add(this List<Byte> @this, Int64 l)
+        {
+            @this.AddRange(BitConverter.GetBytes(l));
+        }
+
+        public static void Add(this List<Byte> @this, DateTime dt)
+        {
+            // Written as 8 bytes of UTC file time.
+            @this.AddRange(BitConverter.GetBytes(dt.ToFileTimeUtc()));
+        }
+
+        public static void Add(this List<Byte> @this, AppMsgType mt)
+        {
+            @this.AddRange(BitConverter.GetBytes((UInt16)mt));
+        }
+
+        public static void Add(this List<Byte> @this, BigInteger bi)
+        {
+            // ToByteArray gives a minimal little-endian two's-complement form, and zero padding
+            // keeps positive values. Longer results are not cut off, which would shift every later
+            // field.
+            var tenBytes = bi.ToByteArray().ToList();
+            // Pads to 16 bytes, so a small id such as 5 is written as one byte of 5 followed by 15
+            // zero bytes.
+            if (tenBytes.Count < 16)
+                tenBytes.AddRange(Enumerable.Repeat((Byte)(0), 16 - tenBytes.Count));
+            @this.AddRange(tenBytes);
+        }
+
+        public static Int64 CardNumber(this BigInteger @this)
+        {
+            var mask = new BigInteger(UInt64.MaxValue);
+            // Takes the low 64 bits; values of 2^63 or more come out negative once cast.
+            return (Int64)(@this & mask);
+        }
+
+        public static Int32 DNAUserId(this BigInteger @this)
+        {
+            var mask = new BigInteger(UInt32.MaxValue);
+            // Takes bits 64 to 95, the part OpenDop fills from its user id.
+            return (Int32)((@this >> 64) & mask);
+        }
+    }
+}
