@@ -7,5 +7,6 @@ namespace Veldadex.Controller
     {
         Primary,
         Backup,
+        Secondary = Backup,
     }
 }

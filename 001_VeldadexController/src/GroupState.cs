@@ -10,5 +10,8 @@ namespace Veldadex.Controller
         PrimaryOnly,
         BackupOnly,
         Unknown,
+        Offline = OffLine,
+        SingleComm = PrimaryOnly,
+        Recovery = BackupOnly,
     }
 }

@@ -707,6 +707,43 @@ namespace Veldadex.Integration
 
         public void SendDopStatus(uint objectId, List<ParamClass> lstParms = null)
         {
+            var grpList = ActiveGroups();
+
+            using var db = Dna.DNAFusionDB();
+
+            try
+            {
+                // 0 picks every DOP, a group key that group's DOPs and a terminal key one DOP.
+                var isDop = objectId.ObjectType() == VeldadexStatusType.Terminal;
+                foreach (var dop in db.Veldadex_DOP.Where(d => objectId == 0 || (d.GroupId == objectId.GroupNo() &&
+                             (!isDop || (d.FloorId == objectId.FloorId() && d.Id == objectId.DopId())))))
+                {
+                    // A DOP is online as its group is.
+                    var veldadexGrp = grpList.Find(g => g.GroupNo == dop.GroupId);
+                    bool online = (veldadexGrp != null) && (veldadexGrp.State() == GroupState.SingleComm || veldadexGrp.State() == GroupState.Recovery || veldadexGrp.State() == GroupState.Online);
+
+                    var param = new ParamClass
+                    {
+                        Type = VeldadexStatusType.Terminal.ToString(),
+                        Id = dop.Id,
+                        ObjectId = Util.MakeDopKey(dop.GroupId, dop.FloorId, dop.Id),
+                        Online = online,
+                    };
+
+                    if (lstParms != null)
+                    {
+                        lstParms.Add(param);
+                    }
+                    else
+                    {
+                        SendDnaStatusMessage(param);
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                SmartInspectLogging.SiLogger.LogException("Error sending DOP Status", e);
+            }
         }
 
         public void SendFloorStatus(int groupNo = 0, int floorNo = 0, List<ParamClass> lstParms = null)

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 using Veldadex.Messages.Data;
+using Veldadex.Messages.Extensions;
+using Veldadex.Messages.Headers;
 
 namespace Veldadex.Integration
 {
@@ -14,6 +16,35 @@ namespace Veldadex.Integration
             Source = 12;
             SourceName = "VELDADEX";
             EventTime = DateTime.Now;
+        }
+
+        /// <summary>
+        /// The event for a controller message forwarded to the host: a DOP closed (KGCIF system
+        /// state) or a your-transportation answer to a destination call (RCGIF DOP call). The user
+        /// id and card number come from the message's 128-bit user id.
+        /// </summary>
+        public DnaEvent(VeldadexMessage msg) : this()
+        {
+            HardwareDescription = msg.AppMessageTypeName();
+            switch (msg.DataMsg)
+            {
+                case DopClosed closed:
+                    EventIndex = 1909;
+                    Address = $"F{closed.DopFloorId}.D{closed.DopId}";
+                    PackedAddress = Util.MakeDopKey(0, closed.DopFloorId, closed.DopId);
+                    Description = $"DOP Closed: Dest Floor {closed.DestinationFloor} ({DopClosedSides(closed.Sides)})";
+                    UserId = closed.UserId.DNAUserId();
+                    CardNumber = closed.UserId.CardNumber();
+                    break;
+                case YourTransportation transport:
+                    EventIndex = 1910;
+                    Address = $"F{transport.SourceFloor}.D{transport.TerminalId}";
+                    PackedAddress = Util.MakeDopKey(0, transport.SourceFloor, transport.TerminalId);
+                    Description = $"Destination Call: Floor {transport.SourceFloor} to {transport.DestFloor}, Elevator {transport.ServingElevatorId}, Estimate {transport.EstimatedTime}";
+                    UserId = transport.UserId.DNAUserId();
+                    CardNumber = transport.UserId.CardNumber();
+                    break;
+            }
         }
 
         public string Id { get; set; }

@@ -9,7 +9,12 @@ namespace SmartInspectLogging
 		Message,
 		Warning,
 		Error,
-		Exception
+		Exception,
+		Verbose = Message,
+		LogInfo = Message,
+		Debug = Message,
+		LogWarning = Warning,
+		LogError = Error
 	}
 
 	public delegate void LogMessageHandler(object sender, LogMessageEventArgs e);

@@ -16,7 +16,7 @@ namespace Veldadex.Messages.Data
     /// <summary>
     /// Default access masks for all DOP's defined in mProtocol, regardless of floor.
     /// </summary>
-    public DopGlobalDefaultAccessMask(VeldadexSystemState state, IEnumerable<uint> floorMasks)
+    public DopGlobalDefaultAccessMask(VeldadexSystemState state, IEnumerable<uint> floorMasks = null)
       : base(AppMsgType.DopGlobalDefaultMask, VeldadexAppId.AccessControl, VeldadexMessageType.AccessControl)
     {
       NumberOfFloors = 0;

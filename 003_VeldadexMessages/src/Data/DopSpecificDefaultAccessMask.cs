@@ -17,7 +17,7 @@ namespace Veldadex.Messages.Data
     /// <summary>
     /// Default access masks for a specific DOPs.
     /// </summary>
-    public DopSpecificDefaultAccessMask(VeldadexSystemState state, byte dopId, ushort dopFloorId, IEnumerable<uint> floorMasks)
+    public DopSpecificDefaultAccessMask(VeldadexSystemState state, byte dopId, ushort dopFloorId, IEnumerable<uint> floorMasks = null)
       : base(AppMsgType.DopDefaultMask, VeldadexAppId.AccessControl, VeldadexMessageType.AccessControl)
     {
       SystemState = state;

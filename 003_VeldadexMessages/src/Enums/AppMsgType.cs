@@ -24,6 +24,10 @@ namespace Veldadex.Messages.Enums
         /// a name is ambiguous.
         /// </summary>
         DestinationCall = 1,
-        YourTransportation = 2
+        YourTransportation = 2,
+        RequestAck = StatusResponse,
+        CopOpen = OpenCop,
+        RCGIFDopCall = YourTransportation,
+        KGCIFSystemState = DopClosed
     }
 }

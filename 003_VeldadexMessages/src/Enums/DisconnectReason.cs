@@ -10,6 +10,8 @@ namespace Veldadex.Messages.Enums
         SessionEnd = 2,
         NoHeartBeat = 3,
         TooManyInvalidMessages = 4,
-        BandwidthAbuse = 5
+        BandwidthAbuse = 5,
+        NormalShutDown = HostShuttingDown,
+        HeartBeatMissed = NoHeartBeat
     }
 }

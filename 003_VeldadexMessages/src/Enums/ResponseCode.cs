@@ -15,6 +15,9 @@ namespace Veldadex.Messages.Enums
         IllegalSystemState = 7,
         IllegalValue = 8,
         MessageNotAccepted = 9,
-        Unknown = 999
+        Unknown = 999,
+        OK = Ok,
+        OKSecondary = BackupGroup,
+        NotApplicable = -1
     }
 }

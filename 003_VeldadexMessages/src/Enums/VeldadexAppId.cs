@@ -21,6 +21,10 @@ namespace Veldadex.Messages.Enums
         GroupLiftProtocol = 40960,
         CallGiving = 40961,
         GcTestTools = 40962,
-        SimulatorProtocol = 40963
+        SimulatorProtocol = 40963,
+        KGCFloorTerminalCom = AccessControl,
+        KGCIF = AccessControl,
+        ControllerGroupInterfaceCom = DestinationCall,
+        RCGIF = DestinationCall
     }
 }

@@ -14,6 +14,12 @@ namespace Veldadex.Messages.Enums
         Kmp = 32772,
         EmcTcp = 32773,
         VersionNegotiation = 40960,
-        EmcTestTool = 40961
+        EmcTestTool = 40961,
+        KGCFloorTerminalCom = AccessControl,
+        ControllerGroupInterfaceCom = DestinationCall,
+        Unreliable = HeartBeat,
+        ReliableRequest = AccessControl,
+        ReliableNotification = DestinationCall,
+        ReliableResponse = 0xFFFF
     }
 }

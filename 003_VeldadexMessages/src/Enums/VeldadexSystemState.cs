@@ -7,6 +7,10 @@ namespace Veldadex.Messages.Enums
         /// </summary>
         Disconnected = 1,
         Connected = 2,
-        Both = 3
+        Both = 3,
+        NoCarCalls = 1,
+        CarCallsRegistered = 2,
+        HoldOpen = 2,
+        EmergencyOneFloor = 3
     }
 }

@@ -36,11 +36,15 @@ namespace Veldadex.Messages.Headers {
                     switch (Header.MsgType) {
                         case VeldadexMessageType.DestinationCall:
                             SubHeader = new VeldadexMsgSubHeader1(buffer);
-                            // Only CopGlobalDefaultMask gets a data object here; any other app
-                            // type leaves DataMsg null.
+                            // Only CopGlobalDefaultMask and the controller's acks get a data
+                            // object here; any other app type leaves DataMsg null.
                             switch ((SubHeader as VeldadexMsgSubHeader1).AppMsgType) {
                                 case AppMsgType.CopGlobalDefaultMask:
                                     DataMsg = new YourTransportation(buffer);
+                                    break;
+
+                                case AppMsgType.StatusResponse:
+                                    DataMsg = new StatusResponse(buffer);
                                     break;
                             }
                             break;
