@@ -311,6 +311,9 @@ namespace Veldadex.Controller
                     Log($"Connected successfully to: {IPAddress}:{IPPort}");
                     try
                     {
+                        // The heartbeat grace starts here too: the check loop may look at a
+                        // connected link before the read loop has started.
+                        _lastHeartBeat = DateTime.Now + TimeSpan.FromSeconds(VeldadexGroup.KgcHeartBeatSeconds);
                         // Set before the loops start so QueueMsg accepts messages at once and
                         // subscribers hear of the connection.
                         IsConnected = true;
@@ -357,6 +360,7 @@ namespace Veldadex.Controller
                     Log($"Connected successfully to: {IPAddress}:{IPPort}");
                     try
                     {
+                        _lastHeartBeat = DateTime.Now + TimeSpan.FromSeconds(VeldadexGroup.KgcHeartBeatSeconds);
                         IsConnected = true;
                         _readTask = Task.Run(() => ReadLoop());
                         _writeTask = Task.Run(() => SendLoop());

@@ -36,7 +36,8 @@ namespace Veldadex.Integration
 
             _cancelRead = new CancellationTokenSource();
             var token = _cancelRead.Token;
-            _readTask = Task.Run(() => ReadCommands(token));
+            // A thread of its own: the reader blocks while it waits for a command.
+            _readTask = Task.Factory.StartNew(() => ReadCommands(token), TaskCreationOptions.LongRunning);
         }
 
         public static void Shutdown()
