@@ -1,8 +1,9 @@
 // Stands in for Topshelf's HostFactory. Topshelf isn't available here, so this small stand-in
-// runs the service in the console until Ctrl+C, SIGINT or SIGTERM.
+// runs the service in the console until Ctrl+C (SIGINT) or SIGTERM.
 using System;
-using System.Reflection;
 using System.Threading;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace Topshelf
 {
@@ -21,13 +22,9 @@ namespace Topshelf
                 Console.WriteLine("Run as: prompt (asked only when installing; this stand-in always runs in the console)");
             }
 
-            var stop = new ManualResetEvent(false);
-            Console.CancelKeyPress += (sender, e) =>
-            {
-                e.Cancel = true;
-                stop.Set();
-            };
-            WatchUnixSignals(stop);
+            // Under Mono, Console.CancelKeyPress only fires on a terminal and SIGTERM raises no
+            // event, so both signals are caught here; this also holds one that comes during start.
+            var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
 
             object service;
             try
@@ -42,46 +39,10 @@ namespace Topshelf
             }
             Console.WriteLine("Started in the console; press Ctrl+C to stop.");
 
-            stop.WaitOne();
+            UnixSignal.WaitAny(signals);
             Console.WriteLine("Stopping...");
             host.Stop(service);
             Console.WriteLine("Stopped.");
-        }
-
-        // Under Mono, Console.CancelKeyPress only fires when the console is a terminal, and
-        // SIGTERM never raises AppDomain.ProcessExit, so SIGINT and SIGTERM are also caught with
-        // Mono.Unix.UnixSignal. Mono.Posix is loaded by name, so nothing references it at build time.
-        static void WatchUnixSignals(ManualResetEvent stop)
-        {
-            if (Type.GetType("Mono.Runtime") == null)
-            {
-                return;
-            }
-            Array signals;
-            MethodInfo waitAny;
-            try
-            {
-                var posix = Assembly.Load("Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
-                Type signalType = posix.GetType("Mono.Unix.UnixSignal", true);
-                Type signumType = posix.GetType("Mono.Unix.Native.Signum", true);
-                signals = Array.CreateInstance(signalType, 2);
-                signals.SetValue(Activator.CreateInstance(signalType, Enum.Parse(signumType, "SIGINT")), 0);
-                signals.SetValue(Activator.CreateInstance(signalType, Enum.Parse(signumType, "SIGTERM")), 1);
-                waitAny = signalType.GetMethod("WaitAny", new[] { signals.GetType() });
-            }
-            catch (Exception e)
-            {
-                Console.WriteLine("Mono.Posix is missing, so only Ctrl+C in a terminal stops the service: " + e.Message);
-                return;
-            }
-
-            var thread = new Thread(() =>
-            {
-                waitAny.Invoke(null, new object[] { signals });
-                stop.Set();
-            });
-            thread.IsBackground = true;
-            thread.Start();
         }
     }
 }
