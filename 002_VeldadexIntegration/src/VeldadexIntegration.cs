@@ -313,7 +313,7 @@ namespace Veldadex.Integration
 			// The cache is changed first, then masks are recomputed and floor status is sent, so
 			// both reflect the new lock state. The same order holds in the lock and resume
 			// handlers.
-			FlrCache.UnlockFloor((int)val.ObjectId.GroupNo(), (int)val.ObjectId.FloorId(), null);
+			FlrCache.UnlockFloor((int)val.ObjectId.GroupNo(), (int)val.ObjectId.FloorId(), val.Expires);
 			Manager.UpdateDopGlobalDefaultAccessMasks(val.ObjectId.GroupNo());
 			Manager.SendFloorStatus(val.ObjectId.GroupNo(), val.ObjectId.FloorId());
 			SiLogger.LogMessage($"Handled Unlock Floor: {val.ObjectId.AsString()} - {val.Expires}");
@@ -325,7 +325,7 @@ namespace Veldadex.Integration
 		/// <param name="val"></param>
 		private void HandleLockFloor(LockFloor val)
 		{
-			FlrCache.LockFloor((int)val.ObjectId.GroupNo(), (int)val.ObjectId.FloorId(), null);
+			FlrCache.LockFloor((int)val.ObjectId.GroupNo(), (int)val.ObjectId.FloorId(), val.Expires);
 			Manager.UpdateDopGlobalDefaultAccessMasks(val.ObjectId.GroupNo());
 			Manager.SendFloorStatus(val.ObjectId.GroupNo(), val.ObjectId.FloorId());
 			SiLogger.LogMessage($"Handled Lock Floor: {val.ObjectId.AsString()} - {val.Expires}");

@@ -51,7 +51,7 @@ namespace VeldadexTests
         public List<string> Queue(string name)
         {
             var dir = Path.Combine(Folder, "queues", name);
-            return Directory.Exists(dir) ? Directory.GetFiles(dir).OrderBy(f => f).Select(File.ReadAllText).ToList() : new List<string>();
+            return Directory.Exists(dir) ? Directory.GetFiles(dir, "*.msg").OrderBy(f => f).Select(File.ReadAllText).ToList() : new List<string>();
         }
 
         public string WaitForQueue(string name, Func<string, bool> match, int seconds = 10)

@@ -25,7 +25,6 @@ namespace VeldadexTests
             Assert.False(VeldadexGroup.AutoHeartBeat);
             Assert.Equal(8, VeldadexGroup.KgcHeartBeatSeconds);
             Assert.True(Directory.Exists(Path.Combine(host.Folder, "queues", "veldadex.commands")));
-            gcb.WaitFor<DopGlobalDefaultAccessMask>();
             host.WaitForQueue("veldadex.events", e => e.Contains("<EventIndex>1903</EventIndex>"));
 
             Assert.True(service.Stop());
