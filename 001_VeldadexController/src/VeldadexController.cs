@@ -314,11 +314,11 @@ namespace Veldadex.Controller
                         // The heartbeat grace starts here too: the check loop may look at a
                         // connected link before the read loop has started.
                         _lastHeartBeat = DateTime.Now + TimeSpan.FromSeconds(VeldadexGroup.KgcHeartBeatSeconds);
-                        // Set before the loops start so QueueMsg accepts messages at once and
-                        // subscribers hear of the connection.
-                        IsConnected = true;
                         _readTask = Task.Run(() => ReadLoop());
                         _writeTask = Task.Run(() => SendLoop());
+                        // Set once the loops are on their way, so the masks that subscribers queue
+                        // when they hear of the connection are not stale when the send loop starts.
+                        IsConnected = true;
                     }
                     catch (Exception e)
                     {
@@ -361,9 +361,9 @@ namespace Veldadex.Controller
                     try
                     {
                         _lastHeartBeat = DateTime.Now + TimeSpan.FromSeconds(VeldadexGroup.KgcHeartBeatSeconds);
-                        IsConnected = true;
                         _readTask = Task.Run(() => ReadLoop());
                         _writeTask = Task.Run(() => SendLoop());
+                        IsConnected = true;
                     }
                     catch (Exception e)
                     {
