@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -13,7 +10,6 @@ using Veldadex.Integration;
 using Veldadex.Messages.Data;
 using Veldadex.Messages.Enums;
 using Veldadex.Messages.Extensions;
-using Veldadex.Messages.Headers;
 using Xunit;
 
 namespace VeldadexTests
@@ -68,7 +64,7 @@ namespace VeldadexTests
         public void DestinationCallGoesToTheRcgifLinkOfTheTurnstileOrDopGroup()
         {
             using var rig = new Rig();
-            using var rcgif = new RcgifLink();
+            using var rcgif = new ControllerSim();
             rig.Group(2, rcgif.Port);
             // turnstile door 9 is in group 2, DOP G?.F1.D2 in group 1 (not loaded), DOP F3.D4 in group 2
             HostFolder.Sql("INSERT INTO [Veldadex.Turnstile] (Id, FloorId, DoorId, GroupId) VALUES (1, 1, 9, 2);" +
@@ -76,7 +72,7 @@ namespace VeldadexTests
                 "INSERT INTO [Veldadex.CardCallTypes] (KeyCardId, CallType, DestFloor, DestSide, Group1HomeFloor, Group2HomeFloor, Group2HomeSide) " +
                 "VALUES (1001, 3, 7, 0, 4, 9, 1), (1002, 1, 7, 0, 0, 0, 0);");
             rig.Start();
-            Assert.True(rcgif.Connected.Wait(TimeSpan.FromSeconds(10)), "no RCGIF link");
+            rcgif.WaitFor<HeartBeat>();
 
             Cmd("DestinationCall", new { ObjectId = Util.MakeDopKey(0, 1, 2), CardId = 1001, CardNumber = 11, Granted = true, DoorId = 9 });
             Cmd("DestinationCall", new { ObjectId = Util.MakeDopKey(0, 3, 4), CardId = 1001, CardNumber = 12, Granted = true });
@@ -87,7 +83,7 @@ namespace VeldadexTests
             var expected = new[] { (11L, 2, 1, 23, 9, 1), (12L, 4, 3, 23, 9, 1), (14L, 4, 3, 21, 7, 0) };
             foreach (var e in expected)
             {
-                Assert.True(rcgif.Calls.TryTake(out var dc, TimeSpan.FromSeconds(10)), "no destination call");
+                var dc = rcgif.WaitFor<DestinationCall>();
                 Assert.Equal(e, (dc.UserId.CardNumber(), (int)dc.TerminalId, (int)dc.SourceFloor, (int)dc.DestCallType, (int)dc.DestFloor, (int)dc.DestSide));
             }
         }
@@ -300,55 +296,6 @@ namespace VeldadexTests
                     _host.Dispose();
                 }
             }
-        }
-
-        // where a group's RCGIF link would be: acks and decodes destination calls (ControllerSim keeps no payload of them)
-        sealed class RcgifLink : IDisposable
-        {
-            readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-            public readonly BlockingCollection<DestinationCall> Calls = new BlockingCollection<DestinationCall>();
-            public readonly ManualResetEventSlim Connected = new ManualResetEventSlim();
-            public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-            public RcgifLink()
-            {
-                _listener.Start();
-                new Thread(Run) { IsBackground = true }.Start();
-            }
-
-            void Run()
-            {
-                try
-                {
-                    using var client = _listener.AcceptTcpClient();
-                    var stream = client.GetStream();
-                    for (uint id = 1; ; id++)
-                    {
-                        var header = new VeldadexMsgHeader(Read(stream, 9));
-                        var body = Read(stream, (int)header.MsgSize - 9);
-                        if (header.MsgType == VeldadexMessageType.HeartBeat)
-                            Connected.Set(); // sent once the driver holds the link as connected
-                        if (header.MsgType != VeldadexMessageType.DestinationCall || new VeldadexMsgSubHeader1(body).AppMsgType != AppMsgType.DestinationCall)
-                            continue;
-                        var ack = new StatusResponse(ResponseCode.Ok) { AppId = header.MsgAppId, MessageType = header.MsgType };
-                        var bytes = new VeldadexMessage(ack, 0) { SubHeader = new VeldadexMsgSubHeader1(AppMsgType.StatusResponse, id, new VeldadexMsgSubHeader1(body).MsgId) }.ToByteArray();
-                        stream.Write(bytes, 0, bytes.Length);
-                        Calls.Add(new DestinationCall(body, VeldadexMsgSubHeader1.Size));
-                    }
-                }
-                catch (Exception) { }
-            }
-
-            static byte[] Read(Stream stream, int count)
-            {
-                var buffer = new byte[count];
-                for (int read = 0, n; read < count; read += n)
-                    if ((n = stream.Read(buffer, read, count - read)) == 0)
-                        throw new EndOfStreamException();
-                return buffer;
-            }
-
-            public void Dispose() => _listener.Stop();
         }
     }
 }

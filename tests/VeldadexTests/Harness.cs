@@ -117,7 +117,11 @@ namespace VeldadexTests
                 {
                     var head = ReadExactly(stream, 9);
                     var header = new VeldadexMsgHeader(head);
-                    var msg = new VeldadexMessage(header, ReadExactly(stream, (int)header.MsgSize - 9));
+                    var body = ReadExactly(stream, (int)header.MsgSize - 9);
+                    var msg = new VeldadexMessage(header, body);
+                    // the codec leaves the data of a destination call (which only the controller reads) unread
+                    if (msg.DataMsg == null && header.MsgType == VeldadexMessageType.DestinationCall && msg.AppMessageType() == AppMsgType.DestinationCall)
+                        msg.DataMsg = new DestinationCall(body, VeldadexMsgSubHeader1.Size);
                     Received.Add(msg);
                     if (Ack.HasValue && header.MsgType != VeldadexMessageType.HeartBeat && msg.AppMessageType() != AppMsgType.Disconnect)
                     {
