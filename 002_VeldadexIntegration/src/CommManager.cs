@@ -677,7 +677,7 @@ namespace Veldadex.Integration
 
                     // SingleComm and Recovery count as online, so the group is shown online while
                     // only one controller is talking.
-                    bool online = (veldadexGrp != null) && (veldadexGrp.State() == GroupState.SingleComm || veldadexGrp.State() == GroupState.Recovery || veldadexGrp.State() == GroupState.Online);
+                    bool online = IsOnline(veldadexGrp);
 
                     GroupParamClass param = new GroupParamClass
                     {
@@ -705,6 +705,11 @@ namespace Veldadex.Integration
             }
         }
 
+        private static bool IsOnline(VeldadexGroup veldadexGrp)
+        {
+            return (veldadexGrp != null) && (veldadexGrp.State() == GroupState.SingleComm || veldadexGrp.State() == GroupState.Recovery || veldadexGrp.State() == GroupState.Online);
+        }
+
         public void SendDopStatus(uint objectId, List<ParamClass> lstParms = null)
         {
             var grpList = ActiveGroups();
@@ -719,8 +724,7 @@ namespace Veldadex.Integration
                              (!isDop || (d.FloorId == objectId.FloorId() && d.Id == objectId.DopId())))))
                 {
                     // A DOP is online as its group is.
-                    var veldadexGrp = grpList.Find(g => g.GroupNo == dop.GroupId);
-                    bool online = (veldadexGrp != null) && (veldadexGrp.State() == GroupState.SingleComm || veldadexGrp.State() == GroupState.Recovery || veldadexGrp.State() == GroupState.Online);
+                    bool online = IsOnline(grpList.Find(g => g.GroupNo == dop.GroupId));
 
                     var param = new ParamClass
                     {
