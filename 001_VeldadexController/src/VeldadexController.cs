@@ -517,8 +517,9 @@ namespace Veldadex.Controller
                             _pendingAck = false;
                         }
                         // The pause uses only the group token, so a local cancel is noticed at the
-                        // next loop test, at most 100 ms later.
-                        if (_outbound.IsEmpty)
+                        // next loop test, at most 100 ms later. It also runs while an ack is
+                        // awaited, so the loop does not spin and hold a pool thread.
+                        if (_outbound.IsEmpty || _pendingAck)
                             await Task.Delay(TimeSpan.FromMilliseconds(100), _grpCancelToken);
                     }
                 }

@@ -378,14 +378,14 @@ namespace Veldadex.Controller
                 HeartBeatTask = Task.Run(SendHeartBeat);
             }
 
-            CheckCommTask = Task.Run(() => { CheckCommunicationStatus(); });
+            CheckCommTask = Task.Factory.StartNew(() => { CheckCommunicationStatus(); }, TaskCreationOptions.LongRunning);
 
             if (rcgifConnectCount > 0)
             {
                 RcgifHeartBeatTask = Task.Run(SendRcgifHeartBeat);
             }
 
-            RcgifCheckCommTask = Task.Run(() => { CheckRcgifCommunicationStatus(); });
+            RcgifCheckCommTask = Task.Factory.StartNew(() => { CheckRcgifCommunicationStatus(); }, TaskCreationOptions.LongRunning);
 
             // This returns true only when every main controller connected. Rcgif links are not
             // counted. An empty list gives 0 == 0, so it returns true.
