@@ -545,6 +545,23 @@ namespace Veldadex.Controller
 
         #region Async Receive Loop
         /// <summary>
+        /// Reads until count bytes are in the buffer, as TCP may deliver a message in several
+        /// segments. Fewer come back only when the board closed the connection.
+        /// </summary>
+        private static async Task<int> ReadFullAsync(NetworkStream ns, byte[] buffer, int count, CancellationToken token)
+        {
+            int total = 0;
+            while (total < count)
+            {
+                int read = await ns.ReadAsync(buffer, total, count - total, token);
+                if (read == 0)
+                    break;
+                total += read;
+            }
+            return total;
+        }
+
+        /// <summary>
         /// Methods and functions for a Task launched when the GCB communications
         /// are enabled by requesting a connection to the GCB.  The ReadLoop will
         /// receive inbound messages from the GCB and process them from there.
@@ -570,7 +587,7 @@ namespace Veldadex.Controller
                         {
                             // Every message starts with a 9-byte header. A zero-byte read means
                             // the board closed the connection.
-                            var bytesRead = await ns.ReadAsync(buffer, 0, 9,linkedSrc.Token);
+                            var bytesRead = await ReadFullAsync(ns, buffer, 9, linkedSrc.Token);
                             if (bytesRead == 0)
                             {
                                 Log($"ReadLoop - reading header bytesRead is 0 - exiting loop");
@@ -579,23 +596,24 @@ namespace Veldadex.Controller
                                 break;
                             }
                             var msgHeader = new VeldadexMsgHeader(buffer, 0);
+                            // MsgSize counts the header too; for example, MsgSize 25 leaves 16
+                            // body bytes to read.
+                            int expectedBytes = (int)msgHeader.MsgSize - 9;
+                            // A size below the header length or above the 4096-byte buffer
+                            // ends the connection rather than reading past the buffer.
+                            if (expectedBytes < 0 || expectedBytes > buffer.Length)
+                            {
+                                Log($"Error: Message size ({msgHeader.MsgSize}) out of range - exiting loop", LogType.Error);
+                                ns.Close();
+                                ns.Dispose();
+                                break;
+                            }
+                            // read message body, whatever its application id, so the next read
+                            // starts at a header
+                            bytesRead = await ReadFullAsync(ns, buffer, expectedBytes, linkedSrc.Token);
                             // Messages carrying any other application id are logged and ignored.
                             if (msgHeader.MsgAppId == _allowedAppId)
                             {
-                                // MsgSize counts the header too; for example, MsgSize 25 leaves 16
-                                // body bytes to read.
-                                int expectedBytes = (int)msgHeader.MsgSize - 9;
-                                // A size below the header length or above the 4096-byte buffer
-                                // ends the connection rather than reading past the buffer.
-                                if (expectedBytes < 0 || expectedBytes > buffer.Length)
-                                {
-                                    Log($"Error: Message size ({msgHeader.MsgSize}) out of range - exiting loop", LogType.Error);
-                                    ns.Close();
-                                    ns.Dispose();
-                                    break;
-                                }
-                                // read message body
-                                bytesRead = await ns.ReadAsync(buffer, 0, expectedBytes,linkedSrc.Token);
                                 if (bytesRead == expectedBytes)
                                 {
                                     // Process the message!

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -217,12 +218,14 @@ namespace Veldadex.Controller
                                 response.SecondaryResponse = msg.StatusCode();
                             }
 
-                            // The pending entry is removed only once the reply from the other
-                            // controller type is no longer ResponsePending. So if the primary
-                            // answers first, the entry stays queued until a backup reply arrives,
-                            // and the reverse also holds.
+                            // The pending entry is removed once the reply from the other
+                            // controller type is no longer ResponsePending, or no controller of
+                            // that type is connected to send one. So if the primary answers first,
+                            // the entry stays queued until a connected backup replies, and the
+                            // reverse also holds.
                             if ((cType == ControllerType.Backup && response.PrimaryResponse != StatusCodes.ResponsePending) || 
-                                (cType == ControllerType.Primary && response.SecondaryResponse != StatusCodes.ResponsePending))
+                                (cType == ControllerType.Primary && response.SecondaryResponse != StatusCodes.ResponsePending) ||
+                                !Controllers.Any(c => c.CtrlType != cType && c.Connected()))
                             {
                                 if (_msgResponse.TryRemove(msg.ResponseId, out PendingMessage pm))
                                 {
@@ -279,10 +282,11 @@ namespace Veldadex.Controller
                                 response.SecondaryResponse = msg.StatusCode();
                             }
 
-                            // The Rcgif entry is dropped only after both the primary and a backup
-                            // side have answered.
+                            // The Rcgif entry is dropped once both the primary and a backup side
+                            // have answered, or the other side has no connected link.
                             if ((cType == ControllerType.Backup && response.PrimaryResponse != StatusCodes.ResponsePending) ||
-                                (cType == ControllerType.Primary && response.SecondaryResponse != StatusCodes.ResponsePending))
+                                (cType == ControllerType.Primary && response.SecondaryResponse != StatusCodes.ResponsePending) ||
+                                !RcgifControllers.Any(c => c.CtrlType != cType && c.Connected()))
                             {
                                 if (_msgRespRcgif.TryRemove(msg.ResponseId, out PendingMessage pm))
                                 {
@@ -349,8 +353,10 @@ namespace Veldadex.Controller
 
         public async Task<bool> StartCommunicating()
         {
-            //Reset the CancellationToken
+            //Reset the CancellationTokens, which a previous StopCommunicating cancelled
             _cts = new CancellationTokenSource();
+            _heartBeatCts = new CancellationTokenSource();
+            _checkComCts = new CancellationTokenSource();
 
             int connectCount = 0;
             int rcgifConnectCount = 0;
@@ -667,12 +673,12 @@ namespace Veldadex.Controller
         public uint NextMessageId()
         {
             //Generate the ControllerMessageId for the next message
-            return _nextMessageId++;
+            lock (_msgQueueLock) return _nextMessageId++;
         }
         public uint NextRcgifMessageId()
         {
             //Generate the ControllerMessageId for the next message
-            return _nextMessageIdRcgif++;
+            lock (_msgQueueLockRcgif) return _nextMessageIdRcgif++;
         }
 
         //Transmit VeldadexMessage
@@ -905,6 +911,11 @@ namespace Veldadex.Controller
                 // _cts is cancelled last, after the disconnects had their wait.
                 _cts.Cancel();
                 Log($"{LogPrefix} - Group {GroupNo} Communication Cancelled");
+
+                foreach (var item in Controllers)
+                {
+                    item.CancelCommunication();
+                }
 
                 if (_usingRcgif)
                 {

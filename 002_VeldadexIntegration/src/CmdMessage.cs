@@ -19,8 +19,8 @@ namespace Veldadex.Integration
             {
                 _params = value;
                 // Setting Params also sets MessageType to the value's full type name; a null value
-                // throws here.
-                MessageType = _params.GetType().FullName;
+                // leaves MessageType as it is.
+                MessageType = _params?.GetType().FullName ?? MessageType;
             }
         }
 

@@ -238,8 +238,10 @@ namespace Veldadex.Integration
             }
 
             var groupKey = Util.MakeGroupKey((int)args.Ctrl.GrpNo);
-            var ctrlKey = Util.MakeGroupCtrlKey((int)args.Ctrl.GrpNo, args.Ctrl.CtrlType == ControllerType.Primary);
-            var description = $"{ctrlKey.AsString()} - {(args.Ctrl.CtrlType == ControllerType.Primary ? "Primary" : "Backup")}";
+            // Addressed by the controller's original role, like the type change events, so a
+            // primary and backup swap does not move it to the other controller's address.
+            var ctrlKey = Util.MakeGroupCtrlKey((int)args.Ctrl.GrpNo, args.Ctrl.OrignalCtrlType == ControllerType.Primary);
+            var description = $"{ctrlKey.AsString()} - {(args.Ctrl.OrignalCtrlType == ControllerType.Primary ? "Primary" : "Backup")}";
 
             Msmq.SendEvent(new DnaEvent
             {
@@ -489,13 +491,16 @@ namespace Veldadex.Integration
         /// <param name="key"></param>
         public void SendDopClearingMasks(DopKey key)
         {
+            // A shared DOP's masks went to every group (see UpdateDopDefaultMasks), so its clear
+            // goes to every group too.
+            using var context = Dna.DNAFusionDB();
+            var grpNo = context.Veldadex_DOP.Any(r => r.GroupId == key.GroupId && r.FloorId == key.FloorId && r.Id == key.DopId && r.Shared == 1) ? 0 : (int)key.GroupId;
             foreach (var car in new VeldadexSystemState[] { VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered })
             {
                 // clear: null for mask value 
                 var msg = new DopSpecificDefaultAccessMask(car, key.DopId, key.FloorId);
 
-                // The clear is sent only to the key's own group, even when the DOP is shared.
-                Broadcast(msg, (int)key.GroupId);
+                Broadcast(msg, grpNo);
             }
         }
 

@@ -119,7 +119,7 @@ namespace Veldadex.Integration
 			var grpNo = val.ObjectId.GroupNo();
 			var termId = val.ObjectId.DopId();
 			var doorId = val.DoorId;
-			SiLogger.LogMessage($"Destination Call: {val.CardId}-{val.CardNumber} ({val.Granted}) From {dopId}.{dopId}.{grpNo}");
+			SiLogger.LogMessage($"Destination Call: {val.CardId}-{val.CardNumber} ({val.Granted}) From {dopId}.{termId}.{grpNo}");
 
 			using (var ctx = Dna.DNAFusionDB())
 			{
@@ -528,6 +528,7 @@ namespace Veldadex.Integration
 					// ReleaseMutex throws when the calling thread does not own the mutex; the
 					// exception is logged and _mutex stays set.
 					_mutex.ReleaseMutex();
+					_mutex.Dispose();
 					_mutex = null;
 				}
 				catch (Exception ex)

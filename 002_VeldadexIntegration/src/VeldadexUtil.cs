@@ -31,9 +31,9 @@ namespace Veldadex.Integration
             if (maxFloor > 0)
             {
                 // This is built before the loop but is only enumerated in EmergencyOneFloor. It
-                // keeps every row with a nonzero override, and OverrideExpires is not checked
-                // here.
-                var flrInfo2 = floorCache.GroupFloors((int)dop.GroupId).Where(f => f.Override != 0);
+                // keeps every row with a nonzero override that has not expired, as the other mask
+                // builders do.
+                var flrInfo2 = floorCache.GroupFloors((int)dop.GroupId).Where(f => f.Override != 0 && (f.OverrideExpires == null || f.OverrideExpires > now));
                 foreach (var flr in flrInfo) 
                 {
                     uint val = 0;

@@ -70,9 +70,8 @@ namespace Veldadex.Messages
             // The 16 user id bytes are read as a little-endian two's-complement BigInteger, so a
             // set top bit in the last byte gives a negative value.
             UserId = new BigInteger(buffer.ToList().GetRange(offset + 6, 16).ToArray());
-            // Sides is read at offset 31, ten bytes past the end of the 16-byte user id, so the
-            // bytes from offset 22 to 30 are skipped on decode.
-            Sides = buffer[offset + 31];
+            // Sides follows the 16-byte user id, at offset 22, where the serializer writes it.
+            Sides = buffer[offset + 22];
         }
 
         /// <summary>
@@ -88,7 +87,7 @@ namespace Veldadex.Messages
         public override byte[] ToByteArray()
         {
             // Written fields run back to back (3 bytes, 2-byte floor, reserved, 16-byte id,
-            // sides), so Sides lands at body offset 22, not 31 as the decoder reads it.
+            // sides), so Sides lands at body offset 22, where the decoder reads it.
             var byteCollection = new List<byte> { ElevatorId, GroupId, TimeOutExceeded };
             byteCollection.Add(DestinationFloor);
             byteCollection.Add(Reserved);

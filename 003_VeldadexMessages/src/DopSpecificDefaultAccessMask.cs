@@ -90,7 +90,7 @@ namespace Veldadex.Messages
                 {
                     // This assumes AccessMasks.Count equals NumberOfFloors; if they differ, the
                     // indexer below can go out of range.
-                    AccessMasks.AddRange(Enumerable.Repeat(0U, floorNo - NumberOfFloors));
+                    (AccessMasks ??= new List<uint>()).AddRange(Enumerable.Repeat(0U, floorNo - NumberOfFloors));
                     NumberOfFloors = (ushort)floorNo;
                 }
 

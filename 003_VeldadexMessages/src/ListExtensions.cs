@@ -45,14 +45,14 @@ namespace Veldadex.Messages
 
         public static void Add(this List<Byte> @this, BigInteger bi)
         {
-            // ToByteArray gives a minimal little-endian two's-complement form, and zero padding
-            // keeps positive values. Longer results are not cut off, which would shift every later
+            // ToByteArray gives a minimal little-endian two's-complement form, and padding with
+            // the sign (zeros, or 0xFF for a negative value) keeps the value. Longer results are not cut off, which would shift every later
             // field.
             var tenBytes = bi.ToByteArray().ToList();
             // Pads to 16 bytes, so a small id such as 5 is written as one byte of 5 followed by 15
             // zero bytes.
             if (tenBytes.Count < 16)
-                tenBytes.AddRange(Enumerable.Repeat((Byte)(0), 16 - tenBytes.Count));
+                tenBytes.AddRange(Enumerable.Repeat(bi.Sign < 0 ? (Byte)0xFF : (Byte)0, 16 - tenBytes.Count));
             @this.AddRange(tenBytes);
         }
 
@@ -60,14 +60,15 @@ namespace Veldadex.Messages
         {
             var mask = new BigInteger(UInt64.MaxValue);
             // Takes the low 64 bits; values of 2^63 or more come out negative once cast.
-            return (Int64)(@this & mask);
+            return (Int64)(UInt64)(@this & mask);
         }
 
         public static Int32 DNAUserId(this BigInteger @this)
         {
             var mask = new BigInteger(UInt32.MaxValue);
-            // Takes bits 64 to 95, the part OpenDop fills from its user id.
-            return (Int32)((@this >> 64) & mask);
+            // Takes bits 64 to 95, the part OpenDop fills from its user id; 2^31 or more comes
+            // out negative once cast.
+            return (Int32)(UInt32)((@this >> 64) & mask);
         }
     }
 }

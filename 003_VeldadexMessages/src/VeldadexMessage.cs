@@ -101,7 +101,7 @@ namespace Veldadex.Messages
                                     }
                                 case AppMsgType.OpenCop:
                                     {
-                                        DataMsg = new OpenDop(buffer, 20);
+                                        DataMsg = new OpenCop(buffer, 20);
                                         break;
                                     }
                                 case AppMsgType.OpenDopWithCallTypes:

@@ -43,7 +43,9 @@ namespace Veldadex.Messages
         {
             MsgByteOrder = 0x81;
             MsgAppId = VeldadexAppId.AccessControl;
-            MsgType = (VeldadexMessageType)dataMsg.AppMsgType;
+            // Size and type as CreateMsgHeader frames the same message.
+            MsgSize = BitConverter.ToUInt32(CreateMsgHeader(dataMsg), 1);
+            MsgType = dataMsg.AppMsgType == AppMsgType.HeartBeat ? VeldadexMessageType.HeartBeat : VeldadexMessageType.AccessControl;
         }
 
         /// <summary>

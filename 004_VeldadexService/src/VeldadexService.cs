@@ -272,12 +272,6 @@ namespace VeldadexService
                             END     
                         END;
 
-                        IF NOT EXISTS (SELECT O.Name FROM SysObjects O INNER JOIN SysColumns C ON O.ID=C.ID
-                        WHERE ObjectProperty(O.ID,'IsUserTable')=1 AND C.Name='GroupID' AND O.Name = 'Veldadex.Turnstile')
-                        BEGIN
-                           ALTER TABLE [Veldadex.Turnstile] ADD GroupId [INT] NOT NULL CONSTRAINT [DF_Veldadex.Turnstile_GroupId] DEFAULT (0) 
-                        END;
-
                         IF NOT EXISTS (SELECT * FROM  dbo.sysobjects WHERE id = OBJECT_ID(N'[dbo].[Veldadex.Turnstile]') AND OBJECTPROPERTY(id, N'IsUserTable') = 1)
                         BEGIN
                              CREATE TABLE [dbo].[Veldadex.Turnstile](
@@ -303,6 +297,12 @@ namespace VeldadexService
                              EXEC sp_ExecuteSQL N'ALTER TABLE [dbo].[Veldadex.Turnstile] ADD  CONSTRAINT [DF_Veldadex.Turnstile_HostMacro]  DEFAULT ((0)) FOR [HostMacro];'
                              EXEC sp_ExecuteSQL N'ALTER TABLE [dbo].[Veldadex.Turnstile] ADD  CONSTRAINT [DF_Veldadex.Turnstile_Side]  DEFAULT ((0)) FOR [Side];'
                              EXEC sp_ExecuteSQL N'ALTER TABLE [dbo].[Veldadex.Turnstile] ADD  CONSTRAINT [DF_Veldadex.GroupId]  DEFAULT ((0)) FOR [GroupId];'
+                        END;
+
+                        IF NOT EXISTS (SELECT O.Name FROM SysObjects O INNER JOIN SysColumns C ON O.ID=C.ID
+                        WHERE ObjectProperty(O.ID,'IsUserTable')=1 AND C.Name='GroupID' AND O.Name = 'Veldadex.Turnstile')
+                        BEGIN
+                           ALTER TABLE [Veldadex.Turnstile] ADD GroupId [INT] NOT NULL CONSTRAINT [DF_Veldadex.Turnstile_GroupId] DEFAULT (0) 
                         END; ";
                     // The whole script runs as one command; an error partway through is caught
                     // below and the remaining steps do not run.

@@ -44,9 +44,9 @@ namespace PrilaRio.Utility
                 // skipped.
                 timeZones = GroupFloorAssignments.Where(f => f.GroupID == groupNo && f.FrontTZ != 0).Select(r => r.FrontTZ).ToList();
                 timeZones.AddRange(GroupFloorAssignments.Where(f => f.GroupID == groupNo && f.RearTZ != 0).Select(r => r.RearTZ).ToList());
-                // The filter checks the destination zone but the value taken is the source zone.
-                timeZones.AddRange(GroupFloorAssignments.Where(f => f.GroupID == groupNo && f.DestFrontTz != 0).Select(r => r.SrcFrontTZ).ToList());
-                timeZones.AddRange(GroupFloorAssignments.Where(f => f.GroupID == groupNo && f.DestRearTz != 0).Select(r => r.SrcRearTZ).ToList());
+                // FrontTZ and RearTZ are the destination zones; the source zones follow.
+                timeZones.AddRange(GroupFloorAssignments.Where(f => f.GroupID == groupNo && f.SrcFrontTZ != 0).Select(r => r.SrcFrontTZ).ToList());
+                timeZones.AddRange(GroupFloorAssignments.Where(f => f.GroupID == groupNo && f.SrcRearTZ != 0).Select(r => r.SrcRearTZ).ToList());
             }
             return timeZones.Distinct().ToList();
         }
@@ -318,9 +318,12 @@ namespace PrilaRio.Utility
                 List<int> groupIds = model.PersonnelGroupAccessLevels.Where(a => a.KeyCardID == keycardId).Select(s => s.GroupID).ToList();
                 if (groupIds.Count > 0)
                 {
-                    // This overload reads AccessLevelFloorAssignments without taking the lock,
-                    // unlike the one taking a group id.
-                    assigned = AccessLevelFloorAssignments.Where(fa => groupIds.Contains(fa.GroupID) && fa.DopId == dopKey).ToList();
+                    // Read under the lock, like the overload taking a group id, so a reload cannot
+                    // clear the list while it is enumerated.
+                    lock (_accessLock)
+                    {
+                        assigned = AccessLevelFloorAssignments.Where(fa => groupIds.Contains(fa.GroupID) && fa.DopId == dopKey).ToList();
+                    }
                 }
             }
             return assigned;

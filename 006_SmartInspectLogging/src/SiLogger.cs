@@ -129,9 +129,9 @@ namespace SmartInspectLogging
 					LogError(titleFmt, args);
 					break;
 				case LogType.Exception:
-					// With LogType.Exception the first extra argument must be the exception; with
-					// no arguments args[0] throws, and a non-exception value is passed on as null.
-					LogException(titleFmt, args[0] as Exception);
+					// With LogType.Exception the first extra argument is the exception; with no
+					// arguments, or a non-exception value, null is passed on.
+					LogException(titleFmt, args.Length > 0 ? args[0] as Exception : null);
 					break;
 				default:
 					break;

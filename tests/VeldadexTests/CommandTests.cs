@@ -145,7 +145,9 @@ namespace VeldadexTests
         {
             using var rig = new Rig();
             var gcb = rig.Group(1);
-            HostFolder.Sql(Always + "INSERT INTO [Veldadex.DOP] (GroupId, FloorId, Id) VALUES (1, 1, 2);");
+            var gcb2 = rig.Group(2);
+            // shared: its masks and their clear go to every group
+            HostFolder.Sql(Always + "INSERT INTO [Veldadex.DOP] (GroupId, FloorId, Id, Shared) VALUES (1, 1, 2, 1);");
             rig.Start();
 
             // a floor given to the DOP after start: UpdateDOP reloads and sends it
@@ -157,6 +159,7 @@ namespace VeldadexTests
             Cmd("SendClearingMask", new { ObjectId = G1F1D2 });
             var cleared = new[] { gcb.WaitFor<DopSpecificDefaultAccessMask>(), gcb.WaitFor<DopSpecificDefaultAccessMask>() };
             Assert.Equal(new[] { (NoCalls, 2, 1, ""), (Calls, 2, 1, "") }, cleared.Select(Dop));
+            gcb2.WaitFor<DopSpecificDefaultAccessMask>(m => m.SystemState == NoCalls && m.AccessMasks.Count == 0);
 
             Cmd("SendClearingMask", new { ObjectId = Util.MakeGroupKey(1) });
             foreach (var state in new[] { NoCalls, Calls })

@@ -42,12 +42,14 @@ namespace VeldadexTests
                 host.WaitForQueue(LinkTests.Events, e => LinkTests.Is(e, 1908, "G5.C0"));
                 host.WaitForQueue(LinkTests.Events, e => LinkTests.Is(e, 1907, "G5.C1"));
 
-                primary.Send(Closed(3));
-                backup.Send(Closed(2));
                 // terminal 4, call type 21, ok, the user, elevator 2 deck 0, floor 3 side 0 lobby 0 to floor 9 side 1, estimate 30
                 var transport = new List<byte> { 4, 0, 21, 0, 0 };
                 transport.Add(User);
                 transport.AddRange(new byte[] { 2, 0, 3, 0, 0, 9, 1, 30, 0, 0, 0, 0, 0, 0 });
+                primary.Send(Closed(3));
+                // a message of the other interface is skipped whole, and one cut into segments is read whole
+                backup.Send(new YourTransportation(transport.ToArray(), 0));
+                backup.SendInPieces(Closed(2));
                 rcgif.Send(new YourTransportation(transport.ToArray(), 0));
 
                 var closed = host.WaitForQueue(LinkTests.Events, e => e.Contains("<EventIndex>1909</EventIndex>"));

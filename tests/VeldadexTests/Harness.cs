@@ -156,6 +156,23 @@ namespace VeldadexTests
         }
 
         /// <summary>
+        /// Sends the message in three TCP segments: part of the header, the rest of it with part of
+        /// the body, then the rest of the body.
+        /// </summary>
+        public void SendInPieces(VeldadexDataMessage data)
+        {
+            var bytes = new VeldadexMessage(data, _nextId++).ToByteArray();
+            lock (this)
+            {
+                foreach (var (from, to) in new[] { (0, 4), (4, 14), (14, bytes.Length) })
+                {
+                    _client.GetStream().Write(bytes, from, to - from);
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        /// <summary>
         /// Waits for a message the driver sent that matches, skipping the others.
         /// </summary>
         public VeldadexMessage WaitFor(Func<VeldadexMessage, bool> match, int seconds = 10)

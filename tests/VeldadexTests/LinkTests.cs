@@ -18,9 +18,9 @@ namespace VeldadexTests
             xml.Contains($"<EventIndex>{index}</EventIndex>") && xml.Contains($"<Address>{address}</Address>");
 
         // the program as the service runs it, over the rows the test inserted
-        internal static void Run(Action test)
+        internal static void Run(Action test, VeldadexIntegration driver = null)
         {
-            var driver = new VeldadexIntegration();
+            driver ??= new VeldadexIntegration();
             driver.Start();
             try
             {
@@ -91,7 +91,43 @@ namespace VeldadexTests
                 backup.WaitFor<DopGlobalDefaultAccessMask>();
                 // the unacked first mask holds the second back for MaxAckWaitSeconds (2)
                 Assert.True(DateTime.Now - first > TimeSpan.FromSeconds(1.5));
+
+                // the swapped primary is still reported at its own address
+                primary.Drop();
+                host.WaitForQueue(Events, e => Is(e, 1904, "G1.C0"));
             });
+        }
+
+        [Fact]
+        public void OneControllersAcksEmptyThePendingQueueAndStopThenStartReopensTheLink()
+        {
+            DefaultStatics();
+            VeldadexGroup.HeartBeatFreqMs = 200;
+            using var host = new HostFolder();
+            using var gcb = new ControllerSim();
+            AddGroup(8, gcb);
+            var driver = new VeldadexIntegration();
+            var pending = -1;
+            driver.GrpMessageQueueChangedHandler += (sender, args) => pending = args.MessageCount;
+            Run(() =>
+            {
+                gcb.WaitFor<HeartBeat>();
+                ClearingMasks(8);
+                gcb.WaitFor<DopGlobalDefaultAccessMask>();
+                gcb.WaitFor<DopGlobalDefaultAccessMask>();
+                // no backup will answer: the primary's acks settle both masks
+                for (var until = DateTime.Now.AddSeconds(3); pending != 0 && DateTime.Now < until;)
+                    Thread.Sleep(50);
+                Assert.Equal(0, pending);
+
+                driver.Stop();
+                host.WaitForQueue(Events, e => Is(e, 1904, "G8.C0"));
+                var before = host.Queue(Events);
+                driver.Start();
+                host.WaitForQueue(Events, e => !before.Contains(e) && Is(e, 1903, "G8.C0"));
+                while (gcb.Received.TryTake(out _)) { }
+                gcb.WaitFor<HeartBeat>(null, 2);
+            }, driver);
         }
 
         [Fact]

@@ -41,11 +41,16 @@ namespace VeldadexTests
             Assert.Equal(new uint[] { 0x01000005, 0x02000007 }, open.Opens);
             Assert.Equal(55, open.UserId.DNAUserId());
             Assert.Equal(123456, open.UserId.CardNumber());
+            // ids past the signed range read as their two's-complement values
+            var topBits = (new BigInteger(uint.MaxValue) << 64) | new BigInteger(ulong.MaxValue - 4);
+            Assert.Equal(-1, topBits.DNAUserId());
+            Assert.Equal(-5L, topBits.CardNumber());
 
             var msg = RoundTrip(new OpenDopWithCallType(2, 3, 55, 123456, 4, new List<uint> { 0x03000009 }), 8, out _);
             var withCallType = (OpenDopWithCallType)msg.DataMsg;
             Assert.Equal(8u, msg.MessageId());
             Assert.Equal((byte)4, withCallType.CallType);
+            Assert.Equal((byte)1, withCallType.NoOfCallTypes);
             Assert.Equal(new uint[] { 0x03000009 }, withCallType.Opens);
 
             var global = (DopGlobalDefaultAccessMask)RoundTrip(new DopGlobalDefaultAccessMask(VeldadexSystemState.CarCallsRegistered, new List<uint> { 1, 0, 27 }), 9, out _).DataMsg;
@@ -57,6 +62,17 @@ namespace VeldadexTests
             Assert.Equal((byte)4, specific.DopId);
             Assert.Equal((ushort)12, specific.DopFloorId);
             Assert.Equal(new uint[] { 3 }, specific.AccessMasks);
+
+            // masks built for clearing (null) take a floor's access
+            var unset = new DopGlobalDefaultAccessMask(VeldadexSystemState.NoCarCalls);
+            unset.SetFloorAccess(2, false, false, true, false);
+            Assert.Equal(new uint[] { 0, 1 }, unset.AccessMasks);
+            var unsetDop = new DopSpecificDefaultAccessMask(VeldadexSystemState.NoCarCalls, 4, 12);
+            unsetDop.SetFloorAccess(1, true, false, false, false);
+            Assert.Equal(new uint[] { 8 }, unsetDop.AccessMasks);
+
+            var cop = RoundTrip(new OpenCop(1, 2, 55, new List<uint> { 0x01000005 }), 15, out _).DataMsg;
+            Assert.Equal(new uint[] { 0x01000005 }, Assert.IsType<OpenCop>(cop).Opens);
 
             var denied = (DopAccessDenied)RoundTrip(new DopAccessDenied(6, 2), 12, out _).DataMsg;
             Assert.Equal((byte)6, denied.DopId);

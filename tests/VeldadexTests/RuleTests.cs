@@ -44,14 +44,15 @@ namespace VeldadexTests
         {
             using var host = new HostFolder();
             HostFolder.Sql(Always + "INSERT INTO [Veldadex.DopFloors] (GroupId, FloorId, DopId, State, DestFloorId, FrontTz, RearTz) VALUES " +
-                "(1, 1, 2, 1, 2, 1, 2), (1, 1, 2, 1, 4, 2, 1), (1, 1, 3, 1, 6, 1, 0), (1, 1, 2, 3, 2, 2, 0), (1, 1, 2, 3, 4, 1, 0);" +
-                "INSERT INTO [Veldadex.GroupFloors] (GroupId, FloorId, State, Override) VALUES (1, 2, 2, 1), (1, 4, 2, -1);");
+                "(1, 1, 2, 1, 2, 1, 2), (1, 1, 2, 1, 4, 2, 1), (1, 1, 3, 1, 6, 1, 0), (1, 1, 2, 3, 2, 2, 0), (1, 1, 2, 3, 4, 1, 0), (1, 1, 2, 3, 5, 2, 0);" +
+                $"INSERT INTO [Veldadex.GroupFloors] (GroupId, FloorId, State, Override, OverrideExpires) VALUES (1, 2, 2, 1, NULL), (1, 4, 2, -1, NULL), (1, 5, 2, 1, '{Yesterday}');");
             var tz = new DnaTimeZoneManager(0);
             var cache = new DnaFloorAssignmentCache(tz);
             var dop = new DopKey(1, 1, 2);
 
             Assert.Equal(new uint[] { 0, 1, 0, 2 }, VeldadexUtil.CreateDopDefaultAccessMasks(dop, VeldadexSystemState.NoCarCalls, cache, tz));
-            Assert.Equal(new uint[] { 0, 3, 0, 1 }, VeldadexUtil.CreateDopDefaultAccessMasks(dop, VeldadexSystemState.EmergencyOneFloor, cache, tz));
+            // floor 5's override has expired
+            Assert.Equal(new uint[] { 0, 3, 0, 1, 0 }, VeldadexUtil.CreateDopDefaultAccessMasks(dop, VeldadexSystemState.EmergencyOneFloor, cache, tz));
             Assert.Null(VeldadexUtil.CreateDopDefaultAccessMasks(dop, VeldadexSystemState.CarCallsRegistered, cache, tz));
         }
 

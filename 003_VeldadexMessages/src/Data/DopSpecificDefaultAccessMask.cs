@@ -55,8 +55,8 @@ namespace Veldadex.Messages.Data
       {
         if (floorNo > NumberOfFloors)
         {
-          // Throws when built with null masks, since AccessMasks is then null.
-          AccessMasks.AddRange(Enumerable.Repeat(0U, floorNo - NumberOfFloors));
+          // Masks left null at construction start as a new list here.
+          (AccessMasks ??= new List<uint>()).AddRange(Enumerable.Repeat(0U, floorNo - NumberOfFloors));
           NumberOfFloors = (ushort)floorNo;
         }
 

@@ -50,6 +50,7 @@ namespace Veldadex.Messages.Data
             LiftCount = (byte)Lifts.Count();
 
             CallType = callType;
+            NoOfCallTypes = 1;
         }
 
         /// <summary>
@@ -132,8 +133,8 @@ namespace Veldadex.Messages.Data
             buffer.Add(FloorId);
             buffer.Add(Timeout);
             buffer.Add(UserId);
-            // NoOfCallTypes is written as stored, and the constructors that take values never set
-            // it, so it is 0 unless it is assigned.
+            // NoOfCallTypes is written as stored; the constructor that takes values sets it to 1,
+            // the one call-type block written below.
             buffer.Add(NoOfCallTypes);    // only one call type array
             buffer.Add(CallType);
             Flag = 255;

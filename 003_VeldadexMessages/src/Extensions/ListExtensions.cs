@@ -15,13 +15,13 @@ namespace Veldadex.Messages.Extensions {
         public static void Add(this List<byte> @this, AppMsgType mt) => @this.AddRange(BitConverter.GetBytes((ushort)mt));
 
         /// <summary>
-        /// BigInteger bytes come out little-endian two's complement and are right-padded with zeros
-        /// to at least 16. A value needing more bytes, or an extra sign byte, makes the field
-        /// longer than 16.
+        /// BigInteger bytes come out little-endian two's complement and are right-padded with the
+        /// sign (zeros, or 0xFF for a negative value) to at least 16. A value needing more bytes,
+        /// or an extra sign byte, makes the field longer than 16.
         /// </summary>
         public static void Add(this List<byte> @this, BigInteger bi) {
 			var idBytes = bi.ToByteArray().ToList();
-			if (idBytes.Count < 16) idBytes.AddRange(Enumerable.Repeat((byte)0, 16 - idBytes.Count));
+			if (idBytes.Count < 16) idBytes.AddRange(Enumerable.Repeat(bi.Sign < 0 ? (byte)0xFF : (byte)0, 16 - idBytes.Count));
 			@this.AddRange(idBytes);
 		}
 
@@ -30,15 +30,15 @@ namespace Veldadex.Messages.Extensions {
         /// </summary>
         public static long CardNumber(this BigInteger @this) {
             var mask = new BigInteger(UInt64.MaxValue);
-            return (long)(@this & mask);
+            return (long)(ulong)(@this & mask);
         }
 
         /// <summary>
-        /// Bits 64 to 95 of the identifier, cast to int.
+        /// Bits 64 to 95 of the identifier, cast to int: an id of 2^31 or more comes out negative.
         /// </summary>
         public static int DNAUserId(this BigInteger @this) {
             var mask = new BigInteger(UInt32.MaxValue);
-            return (int)((@this >> 64) & mask);
+            return (int)(uint)((@this >> 64) & mask);
         }
     }
 }

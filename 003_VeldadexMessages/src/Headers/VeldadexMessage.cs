@@ -98,7 +98,7 @@ namespace Veldadex.Messages.Headers {
                                     break;
 
                                 case AppMsgType.OpenCop:
-                                    DataMsg = new OpenDop(buffer);
+                                    DataMsg = new OpenCop(buffer);
                                     break;
 
                                 case AppMsgType.OpenDopWithCallTypes:
