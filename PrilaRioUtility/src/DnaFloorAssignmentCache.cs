@@ -250,7 +250,7 @@ namespace PrilaRio.Utility
         /// Every bit starts set, so a card with no matching assignment gets all floors closed. A
         /// floor number outside 0..128 makes BitArray.Set throw.
         /// </summary>
-        public void GetDopMask(int keycarId, int groupId, uint dopKey, out BitArray frontMatrix, out BitArray rearMatrix)
+        public void GetDopMask(int keycardId, int groupId, uint dopKey, out BitArray frontMatrix, out BitArray rearMatrix)
         {
             frontMatrix = new BitArray(129, true);
             rearMatrix = new BitArray(129, true);
@@ -260,7 +260,7 @@ namespace PrilaRio.Utility
             {
                 // Called while holding the lock; this works because C# monitors are reentrant and
                 // AssignedFloors takes the same lock.
-                List<FloorAssignments> assignments = AssignedFloors(keycarId, groupId, dopKey);
+                List<FloorAssignments> assignments = AssignedFloors(keycardId, groupId, dopKey);
                 if (assignments != null)
                 {
                     DateTime dt = DateTime.Now;
@@ -287,18 +287,18 @@ namespace PrilaRio.Utility
             }
             // The masks are written outside the lock; they only touch local dictionaries and the
             // out arrays.
-            foreach (KeyValuePair<int, bool> fa in frontFloors)
+            foreach (KeyValuePair<int, bool> floorActive in frontFloors)
             {
-                if (fa.Value)
+                if (floorActive.Value)
                 {
-                    frontMatrix.Set(fa.Key, false);
+                    frontMatrix.Set(floorActive.Key, false);
                 }
             }
-            foreach (KeyValuePair<int, bool> fa in rearFloors)
+            foreach (KeyValuePair<int, bool> floorActive in rearFloors)
             {
-                if (fa.Value)
+                if (floorActive.Value)
                 {
-                    rearMatrix.Set(fa.Key, false);
+                    rearMatrix.Set(floorActive.Key, false);
                 }
             }
         }

@@ -136,7 +136,7 @@ namespace Veldadex.Controller
         /// <summary>
         /// The <see cref="ControllerType"/> that the GCB started out as.
         /// </summary>
-        public ControllerType OrignalCtrlType { get; set; }
+        public ControllerType OriginalCtrlType { get; set; }
         /// <summary>
         /// The current <see cref="ControllerType"/> of the GCB.
         /// </summary>
@@ -193,7 +193,7 @@ namespace Veldadex.Controller
             IPAddress = endPoint.Address.ToString();
             IPPort = endPoint.Port;
             _grpCancelToken = grpCancelToken;
-            OrignalCtrlType = ctrlType;
+            OriginalCtrlType = ctrlType;
             CtrlType = ctrlType;
             ControllerName = (ctrlType == ControllerType.Primary) ? "P" : "S";
         }
@@ -491,8 +491,7 @@ namespace Veldadex.Controller
                                         _lastTransmit = DateTime.Now;
                                     }
                                     var bytes = msg.ToByteArray();
-                                    int len = bytes.Length;
-                                    await ns.WriteAsync(bytes, 0, len,linkedSrc.Token);
+                                    await ns.WriteAsync(bytes, 0, bytes.Length,linkedSrc.Token);
                                     await ns.FlushAsync(linkedSrc.Token);
                                 }
                                 catch (System.Threading.Tasks.TaskCanceledException)
@@ -587,7 +586,7 @@ namespace Veldadex.Controller
                         {
                             // Every message starts with a 9-byte header. A zero-byte read means
                             // the board closed the connection.
-                            var bytesRead = await ReadFullAsync(ns, buffer, 9, linkedSrc.Token);
+                            var bytesRead = await ReadFullAsync(ns, buffer, (int)VeldadexHeaderBase.MessageHeaderSize, linkedSrc.Token);
                             if (bytesRead == 0)
                             {
                                 Log($"ReadLoop - reading header bytesRead is 0 - exiting loop");
@@ -598,7 +597,7 @@ namespace Veldadex.Controller
                             var msgHeader = new VeldadexMsgHeader(buffer, 0);
                             // MsgSize counts the header too; for example, MsgSize 25 leaves 16
                             // body bytes to read.
-                            int expectedBytes = (int)msgHeader.MsgSize - 9;
+                            int expectedBytes = (int)msgHeader.MsgSize - (int)VeldadexHeaderBase.MessageHeaderSize;
                             // A size below the header length or above the 4096-byte buffer
                             // ends the connection rather than reading past the buffer.
                             if (expectedBytes < 0 || expectedBytes > buffer.Length)
@@ -639,9 +638,8 @@ namespace Veldadex.Controller
                                             break;  // nothing to do
                                         case VeldadexMessageType.ReliableRequest:
                                         case VeldadexMessageType.ReliableNotification:
-                                            var mtype = kmsg.AppMessageType();
                                             bool isRequest = kmsg.MessageType() == VeldadexMessageType.ReliableRequest;
-                                            switch(mtype)
+                                            switch(kmsg.AppMessageType())
                                             {
                                                 // disconnect message from the GCB
                                                 case AppMsgType.Disconnect:

@@ -30,10 +30,10 @@ namespace Veldadex.Controller
         public static int KgcHeartBeatSeconds { get; set; } = 8;
         public static int KgcHeartBeatDisconnectSeconds { get; set; } = 16;
         public static int CallTypeOffset { get; set; } = 20;
-        public static bool IgnoreHearBeats { get; set; } = true;
+        public static bool IgnoreHeartBeats { get; set; } = true;
         #endregion
 
-        public EventHandler<ControllerMessageArgs> CtrlMessageReivedHandler;
+        public EventHandler<ControllerMessageArgs> CtrlMessageReceivedHandler;
         public EventHandler<ControllerMessageArgs> CtrlMessageSentHandler;
         public EventHandler<GroupCtrlConnectionChangedArgs> GrpCtrlConnectionChangedHandler;
         public EventHandler<GroupMessageQueueChangedArgs> GrpMessageQueueChangedHandler;
@@ -75,17 +75,17 @@ namespace Veldadex.Controller
             Name = grpRecord.Description;
 
             // The primary always takes id 0, which State() and RcgifState() use to tell it apart.
-            int primaryId = 0;
-            if (IPAddress.TryParse(grpRecord.IPPrimary, out var ipTest))
+            int controllerNo = 0;
+            if (IPAddress.TryParse(grpRecord.IPPrimary, out var primaryAddress))
             {
-                var ep = new IPEndPoint(ipTest, grpRecord.PortPrimary);
-                Controllers.Add(InitializeController(primaryId, GroupNo, ep, ControllerType.Primary, _cts.Token));
+                var ep = new IPEndPoint(primaryAddress, grpRecord.PortPrimary);
+                Controllers.Add(InitializeController(controllerNo, GroupNo, ep, ControllerType.Primary, _cts.Token));
                 // A second interface link is opened only for a positive port. Setting it also
                 // turns on the Rcgif shutdown steps.
                 if (grpRecord.RcgifPortPrimary > 0)
                 {
-                    ep = new IPEndPoint(ipTest, grpRecord.RcgifPortPrimary);
-                    RcgifControllers.Add(InitializeRcgifController(primaryId, GroupNo, ep, ControllerType.Primary, _cts.Token));
+                    ep = new IPEndPoint(primaryAddress, grpRecord.RcgifPortPrimary);
+                    RcgifControllers.Add(InitializeRcgifController(controllerNo, GroupNo, ep, ControllerType.Primary, _cts.Token));
                     _usingRcgif = true;
                 }
             }
@@ -109,24 +109,23 @@ namespace Veldadex.Controller
                 // The id is incremented before the address check. Each backup slot therefore keeps
                 // its fixed number 1–4 even when earlier slots are empty. For example, if only
                 // IPBackup3 is set, it gets id 3.
-                primaryId++;
+                controllerNo++;
                 if (!string.IsNullOrEmpty(item.IPAddress))
                 {
-                    if (IPAddress.TryParse(item.IPAddress, out var ipTest2))
+                    if (IPAddress.TryParse(item.IPAddress, out var backupAddress))
                     {
-                        var ipPrimary = IPAddress.Parse(item.IPAddress);
                         // A zero port skips the main link but still allows the Rcgif link on the
                         // same address.
                         if (item.Port != 0)
                         {
-                            var ep = new IPEndPoint(ipPrimary, item.Port);
-                            Controllers.Add(InitializeController(primaryId, GroupNo, ep, ControllerType.Backup, _cts.Token));
+                            var ep = new IPEndPoint(backupAddress, item.Port);
+                            Controllers.Add(InitializeController(controllerNo, GroupNo, ep, ControllerType.Backup, _cts.Token));
                         }
                         if (item.RcgifPort != 0)
                         {
-                            var ep = new IPEndPoint(ipPrimary, item.RcgifPort);
+                            var ep = new IPEndPoint(backupAddress, item.RcgifPort);
                             Log($"Rcgif - Connecting to {ep}");
-                            RcgifControllers.Add(InitializeRcgifController(primaryId, GroupNo, ep, ControllerType.Primary, _cts.Token));
+                            RcgifControllers.Add(InitializeRcgifController(controllerNo, GroupNo, ep, ControllerType.Primary, _cts.Token));
                             _usingRcgif = true;
                         }
                     }
@@ -138,25 +137,25 @@ namespace Veldadex.Controller
             }
         }
 
-        private VeldadexController InitializeController(int IdNo, uint groupNo, IPEndPoint epPrimary, ControllerType ctype, CancellationToken cToken)
+        private VeldadexController InitializeController(int IdNo, uint groupNo, IPEndPoint endPoint, ControllerType ctype, CancellationToken cToken)
         {
-            VeldadexController primary = new VeldadexController( IdNo, groupNo, ctype, epPrimary, VeldadexAppId.KGCFloorTerminalCom, cToken);
-            primary.CtrlMsgSentHandler += ControllerMessageSent;
-            primary.CtrlMsgReceivedHandler += ControllerMessageReceived;
-            primary.CtrlConnectionChangeHandler += GroupControllerConnectionChanged;
-            primary.CtrlTypeChangedHandler += ControllerTypeChanged;
+            VeldadexController ctrl = new VeldadexController( IdNo, groupNo, ctype, endPoint, VeldadexAppId.KGCFloorTerminalCom, cToken);
+            ctrl.CtrlMsgSentHandler += ControllerMessageSent;
+            ctrl.CtrlMsgReceivedHandler += ControllerMessageReceived;
+            ctrl.CtrlConnectionChangeHandler += GroupControllerConnectionChanged;
+            ctrl.CtrlTypeChangedHandler += ControllerTypeChanged;
 
-            return primary;
+            return ctrl;
         }
-        private VeldadexController InitializeRcgifController(int IdNo, uint groupNo, IPEndPoint epPrimary, ControllerType ctype, CancellationToken cToken)
+        private VeldadexController InitializeRcgifController(int IdNo, uint groupNo, IPEndPoint endPoint, ControllerType ctype, CancellationToken cToken)
         {
-            VeldadexController primary = new VeldadexController(IdNo, groupNo, ctype, epPrimary, VeldadexAppId.ControllerGroupInterfaceCom, cToken);
-            primary.CtrlMsgSentHandler += ControllerMessageSent;
-            primary.CtrlMsgReceivedHandler += RcgifMessageReceived;
-            primary.CtrlConnectionChangeHandler += GroupRcgifControllerConnectionChanged;
-            primary.CtrlTypeChangedHandler += RcgifControllerTypeChanged;
+            VeldadexController ctrl = new VeldadexController(IdNo, groupNo, ctype, endPoint, VeldadexAppId.ControllerGroupInterfaceCom, cToken);
+            ctrl.CtrlMsgSentHandler += ControllerMessageSent;
+            ctrl.CtrlMsgReceivedHandler += RcgifMessageReceived;
+            ctrl.CtrlConnectionChangeHandler += GroupRcgifControllerConnectionChanged;
+            ctrl.CtrlTypeChangedHandler += RcgifControllerTypeChanged;
 
-            return primary;
+            return ctrl;
         }
 
         public string LogPrefix
@@ -187,13 +186,13 @@ namespace Veldadex.Controller
         {
             VeldadexController source = (VeldadexController)sender;
             VeldadexMessage msg = args.veldadexMsg;
-            uint responseId = msg.MessageId();
+            uint msgId = msg.MessageId();
             
-            if (responseId > 0)  //Check for response to an outstanding command, and update pending message queue
+            if (msgId > 0)  //Check for response to an outstanding command, and update pending message queue
             {
-                // Only replies whose app message type is 150 are matched against the pending
+                // Only StatusResponse replies are matched against the pending
                 // queue. All other messages skip the queue and go straight to subscribers.
-                if ((int)msg.AppMessageType() == 150)
+                if (msg.AppMessageType() == AppMsgType.StatusResponse)
                 {
                     // The lookup, the status update and the removal all run under the same lock
                     // that TransmitMsg holds when adding. This keeps a reply from interleaving
@@ -203,7 +202,7 @@ namespace Veldadex.Controller
                         // A null sender is treated as the primary, so its status lands in
                         // PrimaryResponse.
                         ControllerType cType = source?.CtrlType ?? ControllerType.Primary;
-                        Log($"{source.LogPrefix} - Status Received: Response Id:{msg.ResponseId}, Msg Id:{responseId}, Status: {msg.StatusCode()} Thread: {Thread.CurrentThread.ManagedThreadId}");
+                        Log($"{source.LogPrefix} - Status Received: Response Id:{msg.ResponseId}, Msg Id:{msgId}, Status: {msg.StatusCode()} Thread: {Thread.CurrentThread.ManagedThreadId}");
                         if (_msgResponse.ContainsKey(msg.ResponseId))
                         {
                             PendingMessage response = _msgResponse[msg.ResponseId];
@@ -247,19 +246,19 @@ namespace Veldadex.Controller
             }
 
             // Every received message is forwarded, whether it matched a pending entry or not.
-            CtrlMessageReivedHandler?.Invoke(sender, args);  //Message was already parsed and should be placed in an event queue.
+            CtrlMessageReceivedHandler?.Invoke(sender, args);  //Message was already parsed and should be placed in an event queue.
         }
         private void RcgifMessageReceived(object sender, ControllerMessageArgs args)
         {
             VeldadexController source = (VeldadexController)sender;
             VeldadexMessage msg = args.veldadexMsg;
-            uint responseId = msg.MessageId();
+            uint msgId = msg.MessageId();
 
-            if (responseId > 0)  //Check for response to an outstanding command, and update pending message queue
+            if (msgId > 0)  //Check for response to an outstanding command, and update pending message queue
             {
-                // Only type 150 replies are matched against the Rcgif pending queue, which is kept
+                // Only StatusResponse replies are matched against the Rcgif pending queue, which is kept
                 // apart from the main queue.
-                if ((int)msg.AppMessageType() == 150)
+                if (msg.AppMessageType() == AppMsgType.StatusResponse)
                 {
                     // This shares the lock TransmitRcgifMsg uses, so the add and the match of one
                     // id never overlap.
@@ -267,7 +266,7 @@ namespace Veldadex.Controller
                     {
                         // A null sender counts as the primary here too.
                         ControllerType cType = source?.CtrlType ?? ControllerType.Primary;
-                        Log($"{source.LogPrefix} - Rcgif Status Received: Response Id:{msg.ResponseId}, Msg Id:{responseId}, Status: {msg.StatusCode()} Thread: {Thread.CurrentThread.ManagedThreadId}");
+                        Log($"{source.LogPrefix} - Rcgif Status Received: Response Id:{msg.ResponseId}, Msg Id:{msgId}, Status: {msg.StatusCode()} Thread: {Thread.CurrentThread.ManagedThreadId}");
                         if (_msgRespRcgif.ContainsKey(msg.ResponseId))
                         {
                             PendingMessage response = _msgRespRcgif[msg.ResponseId];
@@ -308,7 +307,7 @@ namespace Veldadex.Controller
             }
 
             // Rcgif messages reach the same received handler as the main links.
-            CtrlMessageReivedHandler?.Invoke(sender, args);  //Message was already parsed and should be placed in an event queue.
+            CtrlMessageReceivedHandler?.Invoke(sender, args);  //Message was already parsed and should be placed in an event queue.
         }
 
         private void ControllerMessageSent(object sender, ControllerMessageArgs args)
@@ -318,8 +317,7 @@ namespace Veldadex.Controller
         private void GroupControllerConnectionChanged(object sender, ControllerConnectionChangedArgs args)
         {
             VeldadexController s = (VeldadexController)sender;
-            string log = $"{s.LogPrefix} - Connection Changed({args.Connected})";
-            Log(log);
+            Log($"{s.LogPrefix} - Connection Changed({args.Connected})");
             GrpCtrlConnectionChangedHandler?.Invoke(this, new GroupCtrlConnectionChangedArgs(s, args.Connected));
 
             //Check if we have a different group status
@@ -341,12 +339,10 @@ namespace Veldadex.Controller
         private void GroupRcgifControllerConnectionChanged(object sender, ControllerConnectionChangedArgs args)
         {
             VeldadexController s = (VeldadexController)sender;
-            string log = $"{s.LogPrefix} - Rcgif Connection Changed({args.Connected})";
-            Log(log);
+            Log($"{s.LogPrefix} - Rcgif Connection Changed({args.Connected})");
 
             // The Rcgif state is recorded but raises no group event.
-            var grpState = RcgifState();
-            _lastGrpStateRcgif = grpState;
+            _lastGrpStateRcgif = RcgifState();
         }
 
         #endregion
@@ -420,16 +416,15 @@ namespace Veldadex.Controller
 
                             CheckControllerComm(item, ref status.PrevConn, ref status.LastConnection,
                                 ref status.SecondsBetweenChecks);
-                            // The heartbeat check is skipped entirely while IgnoreHearBeats is
+                            // The heartbeat check is skipped entirely while IgnoreHeartBeats is
                             // set. Otherwise it warns after KgcHeartBeatSeconds (8) and queues a
                             // disconnect after KgcHeartBeatDisconnectSeconds (16).
-                            if (!IgnoreHearBeats && item.Connected() &&
+                            if (!IgnoreHeartBeats && item.Connected() &&
                                 item.TimeSinceLastHeartBeat() > TimeSpan.FromSeconds(KgcHeartBeatSeconds))
                             {
                                 if (HeartBeatWarnings)
                                 {
-                                    TimeSpan lastHb = item.TimeSinceLastHeartBeat();
-                                    Log($"{item.LogPrefix} {item.IPAddress}:{item.IPPort} - Warning: Exceeded Heartbeat Threshold limit ({lastHb})", LogType.LogWarning);
+                                    Log($"{item.LogPrefix} {item.IPAddress}:{item.IPPort} - Warning: Exceeded Heartbeat Threshold limit ({item.TimeSinceLastHeartBeat()})", LogType.LogWarning);
                                 }
 
                                 if (item.TimeSinceLastHeartBeat() >
@@ -484,7 +479,7 @@ namespace Veldadex.Controller
                         {
                             CheckControllerComm(item, ref status.PrevConn, ref status.LastConnection,
                                 ref status.SecondsBetweenChecks);
-                            if (!IgnoreHearBeats && item.Connected() &&
+                            if (!IgnoreHeartBeats && item.Connected() &&
                                 item.TimeSinceLastHeartBeat() > TimeSpan.FromSeconds(KgcHeartBeatSeconds))
                             {
                                 if (HeartBeatWarnings)
@@ -692,9 +687,8 @@ namespace Veldadex.Controller
             // An id of 0 is never tracked. Ids from NextMessageId start at 1.
             if (msgId > 0)
             {
-                // Messages whose type equals KGCFloorTerminalCom are sent without being tracked
-                // for a reply.
-                if ((int)msg.MessageType() != (int)VeldadexAppId.KGCFloorTerminalCom)  //Remove from List for now.
+                // Unreliable messages (heartbeats) are sent without being tracked for a reply.
+                if (msg.MessageType() != VeldadexMessageType.Unreliable)  //Remove from List for now.
                 {
                     string log = "";
                     // A value of -1 means nothing was added. Logging and the queue event happen
@@ -750,7 +744,7 @@ namespace Veldadex.Controller
             uint msgId = msg.MessageId();
             if (msgId > 0)
             {
-                if ((int)msg.MessageType() != (int)VeldadexAppId.KGCFloorTerminalCom)  //Remove from List for now.
+                if (msg.MessageType() != VeldadexMessageType.Unreliable)  //Remove from List for now.
                 {
                     string log = "";
                     int cnt = -1;
@@ -792,7 +786,7 @@ namespace Veldadex.Controller
                 ctrl?.QueueMsg(msg);
             }
         }
-        #region Hearbeat
+        #region HeartBeat
         public async Task SendHeartBeat()
         {
             while (!_heartBeatCts.Token.IsCancellationRequested)

@@ -106,8 +106,8 @@ namespace Veldadex.Integration
 
         public bool IgnoreHeartBeats
         {
-            get => VeldadexGroup.IgnoreHearBeats; 
-            set => VeldadexGroup.IgnoreHearBeats = value;
+            get => VeldadexGroup.IgnoreHeartBeats; 
+            set => VeldadexGroup.IgnoreHeartBeats = value;
         }
 
         #endregion
@@ -148,7 +148,7 @@ namespace Veldadex.Integration
         {
             // Handlers are added and never removed, so each group must be wired exactly once or
             // every message is relayed twice.
-            grp.CtrlMessageReivedHandler += ControllerMessageReceived;
+            grp.CtrlMessageReceivedHandler += ControllerMessageReceived;
             grp.CtrlMessageSentHandler += (sender, args) => CtrlMessageSentHandler?.Invoke(sender, args);
             grp.GrpCtrlConnectionChangedHandler += GroupControllerChanged;
             grp.GrpMessageQueueChangedHandler += (sender, args) => GrpMessageQueueChangedHandler?.Invoke(sender, args);
@@ -163,7 +163,7 @@ namespace Veldadex.Integration
             var groupKey = Util.MakeGroupKey((int)kc.GrpNo);
             // The key is built from the controller's original role, so the event address stays the
             // same after a primary and backup swap.
-            var ctrlKey = Util.MakeGroupCtrlKey((int)kc.GrpNo, kc.OrignalCtrlType == ControllerType.Primary);
+            var ctrlKey = Util.MakeGroupCtrlKey((int)kc.GrpNo, kc.OriginalCtrlType == ControllerType.Primary);
 
             // Event 1907 means the controller became primary and 1908 means it became backup.
             Msmq.SendEvent(new DnaEvent
@@ -171,7 +171,7 @@ namespace Veldadex.Integration
                 Address = ctrlKey.AsString(),
                 Description = $"{kc.EndPointStr()} - {(kc.CtrlType == ControllerType.Primary ? "Primary" : "Backup")}",
                 EventIndex = args.ctrlType == ControllerType.Primary ? 1907 : 1908,
-                HardwareDescription = $"{ctrlKey.AsString()} - {(kc.OrignalCtrlType == ControllerType.Primary ? "Primary" : "Backup")}",
+                HardwareDescription = $"{ctrlKey.AsString()} - {(kc.OriginalCtrlType == ControllerType.Primary ? "Primary" : "Backup")}",
                 PackedAddress = ctrlKey,
             });
         }
@@ -240,8 +240,8 @@ namespace Veldadex.Integration
             var groupKey = Util.MakeGroupKey((int)args.Ctrl.GrpNo);
             // Addressed by the controller's original role, like the type change events, so a
             // primary and backup swap does not move it to the other controller's address.
-            var ctrlKey = Util.MakeGroupCtrlKey((int)args.Ctrl.GrpNo, args.Ctrl.OrignalCtrlType == ControllerType.Primary);
-            var description = $"{ctrlKey.AsString()} - {(args.Ctrl.OrignalCtrlType == ControllerType.Primary ? "Primary" : "Backup")}";
+            var ctrlKey = Util.MakeGroupCtrlKey((int)args.Ctrl.GrpNo, args.Ctrl.OriginalCtrlType == ControllerType.Primary);
+            var description = $"{ctrlKey.AsString()} - {(args.Ctrl.OriginalCtrlType == ControllerType.Primary ? "Primary" : "Backup")}";
 
             Msmq.SendEvent(new DnaEvent
             {

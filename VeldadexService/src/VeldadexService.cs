@@ -154,7 +154,7 @@ namespace VeldadexService
                     // Each new column is NOT NULL with a default, so existing rows receive the
                     // default when the column is added. DestSide defaults to 255, all other added
                     // columns to 0.
-                    string SQLPermissionsSystem =
+                    string schemaUpdateSql =
                         @"IF EXISTS(SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[Veldadex.Groups]') AND type in (N'U'))
                           BEGIN
                               IF NOT EXISTS (SELECT O.Name FROM SysObjects O INNER JOIN SysColumns C ON O.ID=C.ID
@@ -306,7 +306,7 @@ namespace VeldadexService
                         END; ";
                     // The whole script runs as one command; an error partway through is caught
                     // below and the remaining steps do not run.
-                    context.Database.ExecuteSqlCommand(SQLPermissionsSystem);
+                    context.Database.ExecuteSqlCommand(schemaUpdateSql);
                 }
                 catch (Exception ex)
                 {

@@ -259,7 +259,7 @@ namespace VeldadexTests
             {
                 VeldadexGroup.AllowDopEmptyFloors = allowDopEmptyFloors;
                 VeldadexGroup.CallTypeOffset = 20;
-                VeldadexGroup.IgnoreHearBeats = true;
+                VeldadexGroup.IgnoreHeartBeats = true;
                 VeldadexGroup.AutoHeartBeat = true;
                 VeldadexGroup.HeartBeatFreqMs = 1000;
                 _driver = new VeldadexIntegration();

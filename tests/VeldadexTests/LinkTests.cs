@@ -37,7 +37,7 @@ namespace VeldadexTests
 
         internal static void DefaultStatics()
         {
-            VeldadexGroup.IgnoreHearBeats = true;
+            VeldadexGroup.IgnoreHeartBeats = true;
             VeldadexGroup.AutoHeartBeat = true;
             VeldadexGroup.HeartBeatFreqMs = 6000;
             VeldadexGroup.KgcHeartBeatSeconds = 8;
@@ -181,7 +181,7 @@ namespace VeldadexTests
         public void SilentControllerIsToldHeartBeatMissed()
         {
             DefaultStatics();
-            VeldadexGroup.IgnoreHearBeats = false;
+            VeldadexGroup.IgnoreHeartBeats = false;
             VeldadexGroup.KgcHeartBeatSeconds = 1;
             VeldadexGroup.KgcHeartBeatDisconnectSeconds = 2;
             using var host = new HostFolder();

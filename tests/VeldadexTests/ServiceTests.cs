@@ -21,7 +21,7 @@ namespace VeldadexTests
             Assert.True(service.Start().Result);
 
             Assert.Equal(500, VeldadexGroup.HeartBeatFreqMs);
-            Assert.True(VeldadexGroup.IgnoreHearBeats);
+            Assert.True(VeldadexGroup.IgnoreHeartBeats);
             Assert.False(VeldadexGroup.AutoHeartBeat);
             Assert.Equal(8, VeldadexGroup.KgcHeartBeatSeconds);
             Assert.True(Directory.Exists(Path.Combine(host.Folder, "queues", "veldadex.commands")));
