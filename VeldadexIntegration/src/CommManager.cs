@@ -160,7 +160,6 @@ namespace Veldadex.Integration
         {
             // The sender must be a VeldadexController; any other sender makes the cast throw here.
             var kc = (VeldadexController)sender;
-            var groupKey = Util.MakeGroupKey((int)kc.GrpNo);
             // The key is built from the controller's original role, so the event address stays the
             // same after a primary and backup swap.
             var ctrlKey = Util.MakeGroupCtrlKey((int)kc.GrpNo, kc.OriginalCtrlType == ControllerType.Primary);
@@ -237,7 +236,6 @@ namespace Veldadex.Integration
                 UpdateAllDopMasks(args.Ctrl.GrpNo, Veldadex.Controller.VeldadexGroup.AllowDopEmptyFloors);
             }
 
-            var groupKey = Util.MakeGroupKey((int)args.Ctrl.GrpNo);
             // Addressed by the controller's original role, like the type change events, so a
             // primary and backup swap does not move it to the other controller's address.
             var ctrlKey = Util.MakeGroupCtrlKey((int)args.Ctrl.GrpNo, args.Ctrl.OriginalCtrlType == ControllerType.Primary);
@@ -431,18 +429,18 @@ namespace Veldadex.Integration
             {
                 // Masks are sent for both car call states, no car calls registered and car calls
                 // registered, so the panel has a mask for each.
-                foreach (var car in new VeldadexSystemState[] {VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered} )
+                foreach (var state in new VeldadexSystemState[] {VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered} )
                 {
                     // generate the default access masks for global
                     var masks = VeldadexUtil.HasGlobalDops(groupNo)
-                        ? VeldadexUtil.CreateDefaultAccessMasksGlobal(groupNo, car, DnaZoneManager)
-                        : VeldadexUtil.CreateDefaultAccessMasks(groupNo, car, DnaZoneManager);
+                        ? VeldadexUtil.CreateDefaultAccessMasksGlobal(groupNo, state, DnaZoneManager)
+                        : VeldadexUtil.CreateDefaultAccessMasks(groupNo, state, DnaZoneManager);
 
                     // When allowEmptyFloor is false, an empty or null mask list is not sent, so
                     // the panel keeps its last mask.
                     if (allowEmptyFloor || (masks != null && masks.Count > 0))
                     {
-                        var msg = new DopGlobalDefaultAccessMask(car, masks);
+                        var msg = new DopGlobalDefaultAccessMask(state, masks);
                         Broadcast(msg, groupNo);
                     }
                 }
@@ -453,16 +451,16 @@ namespace Veldadex.Integration
         {
             if (DnaZoneManager != null)
             {
-                foreach (var car in new VeldadexSystemState[] { VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered })
+                foreach (var state in new VeldadexSystemState[] { VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered })
                 {
                     // generate the default access masks for global
                     var masks = VeldadexUtil.HasGlobalDops((int)ctrl.GrpNo)
-                        ? VeldadexUtil.CreateDefaultAccessMasksGlobal((int)ctrl.GrpNo, car, DnaZoneManager)
-                        : VeldadexUtil.CreateDefaultAccessMasks((int)ctrl.GrpNo, car, DnaZoneManager);
+                        ? VeldadexUtil.CreateDefaultAccessMasksGlobal((int)ctrl.GrpNo, state, DnaZoneManager)
+                        : VeldadexUtil.CreateDefaultAccessMasks((int)ctrl.GrpNo, state, DnaZoneManager);
 
                     if (allowEmptyFloor || (masks != null && masks.Count > 0))
                     {
-                        var msg = new DopGlobalDefaultAccessMask(car, masks);
+                        var msg = new DopGlobalDefaultAccessMask(state, masks);
                         SmartInspectLogging.SiLogger.LogMessage($"CommManager: Sending Global Default Mask to Specific Controller: {ctrl.GrpNo}.{ctrl.ControllerNo} - {ctrl.IPAddress}");
                         SendToSpecificController(msg, ctrl);
                     }
@@ -476,10 +474,10 @@ namespace Veldadex.Integration
         /// <param name="groupNo"></param>
         public void SendGroupClearingMask(int groupNo)
         {
-            foreach (var car in new VeldadexSystemState[] { VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered })
+            foreach (var state in new VeldadexSystemState[] { VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered })
             {
                 // clear: null for mask value 
-                var msg = new DopGlobalDefaultAccessMask(car);
+                var msg = new DopGlobalDefaultAccessMask(state);
 
                 Broadcast(msg, groupNo);
             }
@@ -494,11 +492,11 @@ namespace Veldadex.Integration
             // A shared DOP's masks went to every group (see UpdateDopDefaultMasks), so its clear
             // goes to every group too.
             using var context = Dna.DNAFusionDB();
-            var grpNo = context.Veldadex_DOP.Any(r => r.GroupId == key.GroupId && r.FloorId == key.FloorId && r.Id == key.DopId && r.Shared == 1) ? 0 : (int)key.GroupId;
-            foreach (var car in new VeldadexSystemState[] { VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered })
+            var grpNo = context.Veldadex_DOP.Any(r => r.GroupId == key.GroupId && r.FloorId == key.FloorId && r.Id == key.DopId && r.Shared == 1) ? 0 : key.GroupId;
+            foreach (var state in new VeldadexSystemState[] { VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered })
             {
                 // clear: null for mask value 
-                var msg = new DopSpecificDefaultAccessMask(car, key.DopId, key.FloorId);
+                var msg = new DopSpecificDefaultAccessMask(state, key.DopId, key.FloorId);
 
                 Broadcast(msg, grpNo);
             }
@@ -552,15 +550,15 @@ namespace Veldadex.Integration
         {
             if (DnaZoneManager != null)
             {
-                foreach (var car in new VeldadexSystemState[] { VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered })
+                foreach (var state in new VeldadexSystemState[] { VeldadexSystemState.NoCarCalls, VeldadexSystemState.CarCallsRegistered })
                 {
                     // will create an empty list if there are no available floors
                     // any tz changes will detect if an empty list is a re-assignment
-                    var masks = VeldadexUtil.CreateDopDefaultAccessMasks(key, car, FloorCache, DnaZoneManager);
+                    var masks = VeldadexUtil.CreateDopDefaultAccessMasks(key, state, FloorCache, DnaZoneManager);
 
                     if (allowEmptyFloor || (masks != null && masks.Count > 0))
                     {
-                        var msg = new DopSpecificDefaultAccessMask(car, key.DopId, key.FloorId, masks);
+                        var msg = new DopSpecificDefaultAccessMask(state, key.DopId, key.FloorId, masks);
 
                         // decide who to send it to by checking if "shared" or not
                         var grpNo = key.GroupId;
@@ -757,9 +755,8 @@ namespace Veldadex.Integration
 
         public void SendFloorStatus(int groupNo = 0, int floorNo = 0, List<ParamClass> lstParms = null)
         {
-            // The time is local even though the name says UTC, and override expiry and time zone
-            // checks both compare against it.
-            var utcNow = DateTime.Now;
+            // Override expiry and time zone checks both compare against the local time.
+            var now = DateTime.Now;
 
             var sendMsg = lstParms is null;
 
@@ -782,19 +779,19 @@ namespace Veldadex.Integration
                 foreach (var grp in db.Veldadex_Groups.Where(g => g.Id == groupNo || groupNo == 0))
                 {
 
-                    // Only floor assignments with State 2 are reported. Floor 0 means every floor.
-                    foreach (var fa in FloorCache.GroupFloors(grp.Id).Where(fa => (fa.FloorId == floorNo || floorNo == 0) && fa.State == 2))
+                    // Only HoldOpen floor assignments are reported. Floor 0 means every floor.
+                    foreach (var fa in FloorCache.GroupFloors(grp.Id).Where(fa => (fa.FloorId == floorNo || floorNo == 0) && fa.State == (int)VeldadexSystemState.HoldOpen))
                     {
-                        int overriden = 0;
+                        int overridden = 0;
                         // An override without an expiry lasts until cleared. Its sign sets access:
                         // above 0 both sides are open, below 0 both are closed.
-                        if (fa.Override != 0 && (fa.OverrideExpires == null || fa.OverrideExpires > utcNow))
+                        if (fa.Override != 0 && (fa.OverrideExpires == null || fa.OverrideExpires > now))
                         {
-                            overriden = fa.Override;
+                            overridden = fa.Override;
                         }
 
-                        var front = overriden == 0 ?DnaZoneManager.IsTimeZoneActive(fa.FrontTZ, utcNow) : overriden > 0;
-                        var rear = overriden == 0 ? DnaZoneManager.IsTimeZoneActive(fa.RearTZ, utcNow) : overriden > 0;
+                        var front = overridden == 0 ?DnaZoneManager.IsTimeZoneActive(fa.FrontTZ, now) : overridden > 0;
+                        var rear = overridden == 0 ? DnaZoneManager.IsTimeZoneActive(fa.RearTZ, now) : overridden > 0;
 
                         var param = new FloorParamClass()
                         {
@@ -803,7 +800,7 @@ namespace Veldadex.Integration
                             ObjectId = Util.MakeGroupFloorKey(grp.Id, fa.FloorId),
                             Online = front,
                             RearOnline = rear,
-                            Overriden = overriden,
+                            Overriden = overridden,
                             OverrideExpires = fa.OverrideExpires ?? new DateTime(1900,1,1)
                         };
 

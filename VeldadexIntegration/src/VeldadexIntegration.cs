@@ -115,11 +115,10 @@ namespace Veldadex.Integration
 
 		private void HandleDestinationCall(DestinationCallCmd val)
 		{
-			var dopId = (byte)val.ObjectId.FloorId();
+			var floorId = val.ObjectId.FloorId();
 			var grpNo = val.ObjectId.GroupNo();
 			var termId = val.ObjectId.DopId();
-			var doorId = val.DoorId;
-			SiLogger.LogMessage($"Destination Call: {val.CardId}-{val.CardNumber} ({val.Granted}) From {dopId}.{termId}.{grpNo}");
+			SiLogger.LogMessage($"Destination Call: {val.CardId}-{val.CardNumber} ({val.Granted}) From {floorId}.{termId}.{grpNo}");
 
 			using (var ctx = Dna.DNAFusionDB())
 			{
@@ -144,11 +143,11 @@ namespace Veldadex.Integration
 
 					if (group == 0)
 					{
-						group = ctx.Veldadex_DOP.FirstOrDefault(d => d.FloorId == dopId && d.Id == termId)?.GroupId ?? 0;
+						group = ctx.Veldadex_DOP.FirstOrDefault(d => d.FloorId == floorId && d.Id == termId)?.GroupId ?? 0;
 					}
 
 					if (group == 0)
-						SiLogger.LogWarning($"Destination Call: Unable to determine group from Context - DoorID={doorId}, Flr.Trm={dopId}.{termId}");
+						SiLogger.LogWarning($"Destination Call: Unable to determine group from Context - DoorID={val.DoorId}, Flr.Trm={floorId}.{termId}");
 					var ct = ctx.Veldadex_CardCallTypes.FirstOrDefault(c => c.KeyCardId == val.CardId);
 					if (ct != null)
 					{
@@ -161,9 +160,9 @@ namespace Veldadex.Integration
 
 						// A non-zero home floor for the resolved group replaces the card's default
 						// destination; a home floor of 0 keeps DestFloor and DestSide.
-						if (@group > 0)
+						if (group > 0)
 						{
-							switch (@group)
+							switch (group)
 							{
 								case 1:
 									if (ct.Group1HomeFloor > 0)
@@ -198,23 +197,22 @@ namespace Veldadex.Integration
 
 									break;
 								default:
-									SiLogger.LogError($"Destination Call: Invalid Group: {@group} ");
+									SiLogger.LogError($"Destination Call: Invalid Group: {group} ");
 									break;
 							}
 						}
 					}
 
-					SiLogger.LogMessage($"Handled Destination Call: Group: {@group}, Card: {val.CardId}-{val.CardNumber} CallType: {callType} to DestFloor: {destFlr}/{destSide}");
+					SiLogger.LogMessage($"Handled Destination Call: Group: {group}, Card: {val.CardId}-{val.CardNumber} CallType: {callType} to DestFloor: {destFlr}/{destSide}");
 					// No call is sent when neither the card's call type nor a home floor yields a
 					// destination; this includes cards with no call type row, since destFlr stays
 					// 0.
 					if (destFlr > 0)
 					{
-						// The cast to byte keeps only the low 8 bits of the terminal id, so for
-						// example 300 is sent as 44. unchecked((byte)-1) yields 255.
-						var dcMsg = new DestinationCall((byte)termId, (ushort)callType, val.CallState, val.UserId, val.CardNumber, dopId, unchecked((byte)-1),
-							destFlr, destSide, (byte)1, unchecked((byte)-1));
-						Manager.BroadcastRcgif(dcMsg, @group);
+						// unchecked((byte)-1) yields 255.
+						var dcMsg = new DestinationCall(termId, callType, val.CallState, val.UserId, val.CardNumber, floorId, unchecked((byte)-1),
+							destFlr, destSide, 1, unchecked((byte)-1));
+						Manager.BroadcastRcgif(dcMsg, group);
 					}
 				}
 			}
@@ -276,7 +274,7 @@ namespace Veldadex.Integration
 
 				if (!val.Granted)
 				{
-					Manager.Broadcast(new DopAccessDenied(val.ObjectId.DopId(), (ushort)val.ObjectId.FloorId(), (ushort)1), grpNo);
+					Manager.Broadcast(new DopAccessDenied(val.ObjectId.DopId(), val.ObjectId.FloorId(), 1), grpNo);
 					return;
 				}
 
@@ -289,17 +287,17 @@ namespace Veldadex.Integration
 
 				// The floor openings are looked up with the original group number from the object
 				// id, not with the possibly zeroed grpNo.
-				var cards = FlrCache.FloorOpenings(val.CardId, Util.MakeDopKey(val.ObjectId.GroupNo(), flrId, dopId));
+				var floorOpenings = FlrCache.FloorOpenings(val.CardId, Util.MakeDopKey(val.ObjectId.GroupNo(), flrId, dopId));
 				// A card with a call-type row whose value is non-zero gets OpenDopWithCallType;
 				// otherwise a plain OpenDop is sent.
 				if (callType > 0)
 				{
-					Manager.Broadcast(new OpenDopWithCallType(val.ObjectId.DopId(), (ushort)val.ObjectId.FloorId(), val.UserId,
-						val.CardNumber, callType, cards), grpNo);
+					Manager.Broadcast(new OpenDopWithCallType(val.ObjectId.DopId(), val.ObjectId.FloorId(), val.UserId,
+						val.CardNumber, callType, floorOpenings), grpNo);
 				}
 				else
 				{
-					Manager.Broadcast(new OpenDop(val.ObjectId.DopId(), (ushort)val.ObjectId.FloorId(), val.UserId, val.CardNumber, cards), grpNo);
+					Manager.Broadcast(new OpenDop(val.ObjectId.DopId(), val.ObjectId.FloorId(), val.UserId, val.CardNumber, floorOpenings), grpNo);
 				}
 			}
 		}
@@ -313,7 +311,7 @@ namespace Veldadex.Integration
 			// The cache is changed first, then masks are recomputed and floor status is sent, so
 			// both reflect the new lock state. The same order holds in the lock and resume
 			// handlers.
-			FlrCache.UnlockFloor((int)val.ObjectId.GroupNo(), (int)val.ObjectId.FloorId(), val.Expires);
+			FlrCache.UnlockFloor(val.ObjectId.GroupNo(), val.ObjectId.FloorId(), val.Expires);
 			Manager.UpdateDopGlobalDefaultAccessMasks(val.ObjectId.GroupNo());
 			Manager.SendFloorStatus(val.ObjectId.GroupNo(), val.ObjectId.FloorId());
 			SiLogger.LogMessage($"Handled Unlock Floor: {val.ObjectId.AsString()} - {val.Expires}");
@@ -325,7 +323,7 @@ namespace Veldadex.Integration
 		/// <param name="val"></param>
 		private void HandleLockFloor(LockFloor val)
 		{
-			FlrCache.LockFloor((int)val.ObjectId.GroupNo(), (int)val.ObjectId.FloorId(), val.Expires);
+			FlrCache.LockFloor(val.ObjectId.GroupNo(), val.ObjectId.FloorId(), val.Expires);
 			Manager.UpdateDopGlobalDefaultAccessMasks(val.ObjectId.GroupNo());
 			Manager.SendFloorStatus(val.ObjectId.GroupNo(), val.ObjectId.FloorId());
 			SiLogger.LogMessage($"Handled Lock Floor: {val.ObjectId.AsString()} - {val.Expires}");
@@ -337,7 +335,7 @@ namespace Veldadex.Integration
 		/// <param name="val"></param>
 		private void HandleResumeNormalState(ResumeNormalState val)
 		{
-			FlrCache.ResumeNormalState((int)val.ObjectId.GroupNo(), (int)val.ObjectId.FloorId());
+			FlrCache.ResumeNormalState(val.ObjectId.GroupNo(), val.ObjectId.FloorId());
 			Manager.UpdateDopGlobalDefaultAccessMasks(val.ObjectId.GroupNo());
 			Manager.SendFloorStatus(val.ObjectId.GroupNo(), val.ObjectId.FloorId());
 			SiLogger.LogMessage($"Handled Resume Normal State: {val.ObjectId.AsString()}");
@@ -443,13 +441,13 @@ namespace Veldadex.Integration
 			// least one entry was added.
 			if (val.ObjectId == 0)
 			{
-				var pserver = new List<ParamClass>();
+				var statusParams = new List<ParamClass>();
 				SiLogger.LogMessage("Received Status Request for All Objects");
-				Manager.SendGroupStatus(0, pserver);
-				Manager.SendDopStatus(0, pserver);
-				Manager.SendFloorStatus(0, 0, pserver);
-				if (pserver.Count > 0)
-					Manager.SendDnaStatusMessage(pserver);
+				Manager.SendGroupStatus(0, statusParams);
+				Manager.SendDopStatus(0, statusParams);
+				Manager.SendFloorStatus(0, 0, statusParams);
+				if (statusParams.Count > 0)
+					Manager.SendDnaStatusMessage(statusParams);
 			}
 			else
 			{
@@ -470,14 +468,13 @@ namespace Veldadex.Integration
 						SiLogger.LogMessage("Received Status Request for Group {0}", val.ObjectId.GroupNo());
 						// Group, DOP and floor status use group number 0 inside this handler as
 						// well, matching the comment above.
-						var pserver = new List<ParamClass>();
+						var statusParams = new List<ParamClass>();
 						var grpNo = val.ObjectId.GroupNo();
-						var gkey = Util.MakeGroupKey((int) grpNo);
-						Manager.SendDopStatus(gkey);
-						Manager.SendGroupStatus((int) grpNo, pserver);
-						Manager.SendFloorStatus((int) grpNo, 0, pserver);
-						if (pserver.Count > 0)
-							Manager.SendDnaStatusMessage(pserver);
+						Manager.SendDopStatus(Util.MakeGroupKey(grpNo));
+						Manager.SendGroupStatus(grpNo, statusParams);
+						Manager.SendFloorStatus(grpNo, 0, statusParams);
+						if (statusParams.Count > 0)
+							Manager.SendDnaStatusMessage(statusParams);
 						break;
 				}
 			}
@@ -516,7 +513,7 @@ namespace Veldadex.Integration
 			// checked, so Start continues whether or not another process already owns it. The
 			// Global\ prefix makes the name visible across sessions, so a driver in another
 			// session contends for the same mutex.
-			_mutex = new Mutex(true, @"Global\PrilaRio.Veldadex.Driver", out var acquired, mutexSec);
+			_mutex = new Mutex(true, @"Global\PrilaRio.Veldadex.Driver", out _, mutexSec);
 		}
 
 		private void ReleaseMutex()

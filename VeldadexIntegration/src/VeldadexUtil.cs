@@ -25,7 +25,7 @@ namespace Veldadex.Integration
             // DestFloorId is one based, so it is moved to a zero-based list index. The override
             // lookup below adds the 1 back to compare with FloorId.
             var flrInfo = floorCache.DopFloors(dop, state).Select(f => new { FloorId = f.DestFloorId - 1, FrontTz = (uint)f.FrontTz, RearTz = (uint)f.RearTz }).ToList();
-            var maxFloor = flrInfo.Any() ? (int)flrInfo.Max(f => f.FloorId) + 1 : 0;
+            var maxFloor = flrInfo.Any() ? flrInfo.Max(f => f.FloorId) + 1 : 0;
             // Returns null, not an empty list, when the DOP serves no floors in this state.
             List<uint> floorData = maxFloor > 0 ? Enumerable.Repeat((uint)0, maxFloor).ToList() : null;
             if (maxFloor > 0)
@@ -33,25 +33,25 @@ namespace Veldadex.Integration
                 // This is built before the loop but is only enumerated in EmergencyOneFloor. It
                 // keeps every row with a nonzero override that has not expired, as the other mask
                 // builders do.
-                var flrInfo2 = floorCache.GroupFloors((int)dop.GroupId).Where(f => f.Override != 0 && (f.OverrideExpires == null || f.OverrideExpires > now));
+                var activeOverrides = floorCache.GroupFloors(dop.GroupId).Where(f => f.Override != 0 && (f.OverrideExpires == null || f.OverrideExpires > now));
                 foreach (var flr in flrInfo) 
                 {
                     uint val = 0;
-                    var hasSrcCallAuth = false;
+                    var overrideApplied = false;
                     if (state == VeldadexSystemState.EmergencyOneFloor)
                     {
-                        var floorOvrd = flrInfo2.FirstOrDefault(f => f.FloorId == flr.FloorId + 1);
+                        var floorOvrd = activeOverrides.FirstOrDefault(f => f.FloorId == flr.FloorId + 1);
                         // Only in EmergencyOneFloor does an override value of 1 grant both front
                         // and rear (1 + 2) regardless of time zones. Every other state, and every
                         // other override value, uses the time zones.
                         if (floorOvrd != null && floorOvrd.Override == 1)
                         {
                             val = 1 + 2;
-                            hasSrcCallAuth = true;
+                            overrideApplied = true;
                         }
                     }
 
-                    if (!hasSrcCallAuth) //if no override
+                    if (!overrideApplied) //if no override
                     {
                         val = (uint)(timeZoneMgr.IsTimeZoneActive(flr.FrontTz, now) ? 1 : 0);
                         val |= (uint)(timeZoneMgr.IsTimeZoneActive(flr.RearTz, now) ? 2 : 0);
@@ -89,12 +89,9 @@ namespace Veldadex.Integration
                 // and at least one of its rows has Shared set.
                 var query2 = query.Where(kdop => kdop.Cnt > 1 && kdop.IsShared == 1);
 
-                var query3 =
-                    (from d in db.Veldadex_DOP
-                     join j in query2 on new { a = d.FloorId, b = d.Id } equals new { a = j.key.FloorId, b = j.key.Id }
-                     select d.GroupId).Distinct().Contains(groupNo);
-
-                return query3;
+                return (from d in db.Veldadex_DOP
+                        join j in query2 on new { a = d.FloorId, b = d.Id } equals new { a = j.key.FloorId, b = j.key.Id }
+                        select d.GroupId).Distinct().Contains(groupNo);
             }
         }
 
@@ -200,7 +197,7 @@ namespace Veldadex.Integration
             // Floor is zero based, so the list length is the highest floor plus one. For example,
             // floors 0, 3 and 7 give 8 entries, and floors with no row stay 0. An empty input
             // gives an empty list.
-            var maxFloor = floors.Any() ? (int)floors.Max(f => f.Floor) + 1 : 0;
+            var maxFloor = floors.Any() ? floors.Max(f => f.Floor) + 1 : 0;
             result.AddRange(Enumerable.Repeat((uint)0, maxFloor));
             
             //fill the validTimeZones reference list with used timezones, 2 passes
