@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 using Veldadex.Messages.Data;
+using Veldadex.Messages.Enums;
 using Veldadex.Messages.Extensions;
 using Veldadex.Messages.Headers;
 
@@ -108,20 +109,19 @@ namespace Veldadex.Integration
         internal string DopClosedSides(byte sides)
         {
             var words = new List<string>();
-            // Each mask is compared with its own bit value, so only that bit decides the test.
-            if ((sides & 0x01) == 1)
+            if ((sides & (byte)DopSides.DstFront) == (byte)DopSides.DstFront)
                 words.Add("DF");
-            if ((sides & 0x02) == 2)
+            if ((sides & (byte)DopSides.DstRear) == (byte)DopSides.DstRear)
                 words.Add("DR");
-            if ((sides & 0x04) == 4)
+            if ((sides & (byte)DopSides.DstUndefined) == (byte)DopSides.DstUndefined)
                 words.Add("DU");
 
-            if ((sides & 0x08) == 8)
+            if ((sides & (byte)DopSides.SrcFront) == (byte)DopSides.SrcFront)
                 words.Add("SF");
-            if ((sides & 0x10) == 16)
+            if ((sides & (byte)DopSides.SrcRear) == (byte)DopSides.SrcRear)
                 words.Add("SR");
 
-            if ((sides & 0x20) == 32)
+            if ((sides & (byte)DopSides.SrcUndefined) == (byte)DopSides.SrcUndefined)
                 words.Add("SU");
 
             var txt = new StringBuilder();

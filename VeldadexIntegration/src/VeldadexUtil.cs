@@ -42,19 +42,19 @@ namespace Veldadex.Integration
                     {
                         var floorOvrd = activeOverrides.FirstOrDefault(f => f.FloorId == flr.FloorId + 1);
                         // Only in EmergencyOneFloor does an override value of 1 grant both front
-                        // and rear (1 + 2) regardless of time zones. Every other state, and every
+                        // and rear regardless of time zones. Every other state, and every
                         // other override value, uses the time zones.
                         if (floorOvrd != null && floorOvrd.Override == 1)
                         {
-                            val = 1 + 2;
+                            val = (uint)(DopSides.DstFront | DopSides.DstRear);
                             overrideApplied = true;
                         }
                     }
 
                     if (!overrideApplied) //if no override
                     {
-                        val = (uint)(timeZoneMgr.IsTimeZoneActive(flr.FrontTz, now) ? 1 : 0);
-                        val |= (uint)(timeZoneMgr.IsTimeZoneActive(flr.RearTz, now) ? 2 : 0);
+                        val = (uint)(timeZoneMgr.IsTimeZoneActive(flr.FrontTz, now) ? DopSides.DstFront : 0);
+                        val |= (uint)(timeZoneMgr.IsTimeZoneActive(flr.RearTz, now) ? DopSides.DstRear : 0);
                     }
 
                     if (floorData != null) 
@@ -238,19 +238,19 @@ namespace Veldadex.Integration
                     if (floor.Override == 0 
                             ? validTimeZones[floor.FrontTZ] == true
                             : floor.Override > 0)
-                        result[floor.Floor] = 1;
+                        result[floor.Floor] = (uint)DopSides.DstFront;
                     
                     if (floor.Override == 0 
                             ? floor.RearTZ > 0 && validTimeZones[floor.RearTZ] == true
                             : floor.Override > 0)
-                        result[floor.Floor] |= 2;
+                        result[floor.Floor] |= (uint)DopSides.DstRear;
 
                     // Expected Source Call Authentication Masks
                     if (floor.SrcFrontTZ > 0 && validTimeZones[floor.SrcFrontTZ] == true)
-                        result[floor.Floor] |= (1 << 3); // 3rd bit
+                        result[floor.Floor] |= (uint)DopSides.SrcFront;
 
                     if (floor.SrcRearTZ > 0 && validTimeZones[floor.SrcRearTZ] == true)
-                        result[floor.Floor] |= (1 << 4); // 4th bit
+                        result[floor.Floor] |= (uint)DopSides.SrcRear;
                 }
             }
 

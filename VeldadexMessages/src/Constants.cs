@@ -35,7 +35,7 @@ namespace Veldadex.Messages.Headers {
         /// message with 23 data bytes gives 9 + 20 + 23 = 52.
         /// </summary>
         public byte[] CreateHeader(uint dataMessageSize) {
-            var message = new List<byte>() { (byte)0x81 };
+            var message = new List<byte>() { (byte)ByteOrder.LittleEndian };
 
             var msgSize = MessageHeaderSize;
             var subHeaderSize = (uint)0;
@@ -46,11 +46,11 @@ namespace Veldadex.Messages.Headers {
                 case VeldadexAppId.DestinationCall:
                     switch (MsgType) {
                         case VeldadexMessageType.DestinationCall:
-                            subHeaderSize = 20;
+                            subHeaderSize = VeldadexMsgSubHeader1.Size;
                             break;
 
                         case VeldadexMessageType.HeartBeat:
-                            subHeaderSize = 8;
+                            subHeaderSize = VeldadexMsgSubHeader3.Size;
                             break;
                     }
                     break;
@@ -58,11 +58,11 @@ namespace Veldadex.Messages.Headers {
                 case VeldadexAppId.AccessControl:
                     switch (MsgType) {
                         case VeldadexMessageType.AccessControl:
-                            subHeaderSize = 20;
+                            subHeaderSize = VeldadexMsgSubHeader1.Size;
                             break;
 
                         case VeldadexMessageType.HeartBeat:
-                            subHeaderSize = 8;
+                            subHeaderSize = VeldadexMsgSubHeader3.Size;
                             break;
                     }
                     break;

@@ -30,7 +30,7 @@ namespace Veldadex.Messages
             get { return (Sides & (byte) VeldadexFloorSides.DestinationRear) == (byte) VeldadexFloorSides.DestinationRear; }
         }
 
-        public bool DstUndefinded
+        public bool DstUndefined
         {
             get { return (Sides & (byte) VeldadexFloorSides.DestinationUndefined) == (byte) VeldadexFloorSides.DestinationUndefined; }
         }

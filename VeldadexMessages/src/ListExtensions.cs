@@ -48,12 +48,12 @@ namespace Veldadex.Messages
             // ToByteArray gives a minimal little-endian two's-complement form, and padding with
             // the sign (zeros, or 0xFF for a negative value) keeps the value. Longer results are not cut off, which would shift every later
             // field.
-            var tenBytes = bi.ToByteArray().ToList();
+            var idBytes = bi.ToByteArray().ToList();
             // Pads to 16 bytes, so a small id such as 5 is written as one byte of 5 followed by 15
             // zero bytes.
-            if (tenBytes.Count < 16)
-                tenBytes.AddRange(Enumerable.Repeat(bi.Sign < 0 ? (Byte)0xFF : (Byte)0, 16 - tenBytes.Count));
-            @this.AddRange(tenBytes);
+            if (idBytes.Count < 16)
+                idBytes.AddRange(Enumerable.Repeat(bi.Sign < 0 ? (Byte)0xFF : (Byte)0, 16 - idBytes.Count));
+            @this.AddRange(idBytes);
         }
 
         public static Int64 CardNumber(this BigInteger @this)

@@ -26,11 +26,11 @@ namespace Veldadex.Messages
         /// <summary>
         /// Construct a message body
         /// </summary>
-        /// <param name="dt">Message type for the message body</param>
-        protected VeldadexDataMessage(AppMsgType dt)
+        /// <param name="msgType">Message type for the message body</param>
+        protected VeldadexDataMessage(AppMsgType msgType)
         {
             // Each subclass passes its fixed type, so the type always matches the body layout.
-            AppMsgType = dt;
+            AppMsgType = msgType;
         }
 
         /// <summary>

@@ -336,27 +336,27 @@ namespace Veldadex.Messages
                         {
                             // The MessageType AccessControl is assumed to come with a
                             // VeldadexMsgSubHeader1, as the parsing constructor guarantees.
-                            VeldadexMsgSubHeader1 header = SubHeader as VeldadexMsgSubHeader1;
+                            VeldadexMsgSubHeader1 subHeader = SubHeader as VeldadexMsgSubHeader1;
                             switch (((VeldadexMsgSubHeader1)SubHeader).AppMsgType)
                             {
                                 case AppMsgType.Disconnect:
                                     {
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.RespId}/{header.MsgId}) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.RespId}/{subHeader.MsgId}) {DataMsg}";
                                         break;
                                     }
                                 case AppMsgType.CopClosed:
                                     {
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.RespId}/{header.MsgId}) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.RespId}/{subHeader.MsgId}) {DataMsg}";
                                         break;
                                     }
                                 case AppMsgType.DopClosed:
                                     {
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.RespId}/{header.MsgId}) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.RespId}/{subHeader.MsgId}) {DataMsg}";
                                         break;
                                     }
                                 case AppMsgType.StatusResponse:
                                     {
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.RespId}/{header.MsgId}) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.RespId}/{subHeader.MsgId}) {DataMsg}";
                                         break;
                                     }
                                 case AppMsgType.DopGlobalDefaultMask:
@@ -364,37 +364,37 @@ namespace Veldadex.Messages
                                         // Mask and unsolicited open messages log their own id
                                         // first with 0 for the response, while replies log as
                                         // response id/message id.
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.MsgId}/0) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.MsgId}/0) {DataMsg}";
                                         break;
                                     }
                                 case AppMsgType.DopDefaultMask:
                                     {
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.MsgId}/0) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.MsgId}/0) {DataMsg}";
                                         break;
                                     }
                                 case AppMsgType.DopDefaultMaskWithCallTypes:
                                     {
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.MsgId}/0) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.MsgId}/0) {DataMsg}";
                                         break;
                                     }
                                 case AppMsgType.DopMessage:
                                     {
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.RespId}/{header.MsgId}) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.RespId}/{subHeader.MsgId}) {DataMsg}";
                                         break;
                                     }
                                 case AppMsgType.OpenCop:
                                     {
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.RespId}/{header.MsgId}) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.RespId}/{subHeader.MsgId}) {DataMsg}";
                                         break;
                                     }
                                 case AppMsgType.OpenDopWithCallTypes:
                                     {
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.MsgId}/0) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.MsgId}/0) {DataMsg}";
                                         break;
                                     }
                                 case AppMsgType.OpenDop:
                                     {
-                                        strLog = $"[{(AppMsgType)header.AppMsgType,-21}] ({header.MsgId}/0) {DataMsg}";
+                                        strLog = $"[{subHeader.AppMsgType,-21}] ({subHeader.MsgId}/0) {DataMsg}";
                                         break;
                                     }
                             }

@@ -34,7 +34,7 @@ namespace Veldadex.Messages
             MsgByteOrder = 0x81;
             // The size given covers only what follows the header, and the 9 header bytes are added
             // to it. For example, 20 passed in gives a MsgSize of 29.
-            MsgSize = msgSize + 9;
+            MsgSize = msgSize + Size;
             MsgAppId = VeldadexAppId.AccessControl;
             MsgType = msgType;
         }
@@ -58,15 +58,15 @@ namespace Veldadex.Messages
             {
                 0x81
             };
-            uint msgSize = 9u;
+            uint msgSize = Size;
             uint extSize = 0u;
             if (dataMsg.AppMsgType == AppMsgType.HeartBeat)
             {
-                extSize = 8;
+                extSize = VeldadexMsgSubHeader3.Size;
             }
             else
             {
-                extSize = 20;
+                extSize = VeldadexMsgSubHeader1.Size;
             }
             msgSize += (ushort)(dataMsg.Size() + extSize);
             header.Add(msgSize);

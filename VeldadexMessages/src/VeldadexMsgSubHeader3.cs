@@ -30,8 +30,7 @@ namespace Veldadex.Messages
         public static byte[] CreateSubHeader3()
         {
             // Uses the same encoding as ToByteArray on a freshly constructed instance.
-            byte[] header = BitConverter.GetBytes(DateTime.Now.ToFileTimeUtc());
-            return header;
+            return BitConverter.GetBytes(DateTime.Now.ToFileTimeUtc());
         }
     }
 }

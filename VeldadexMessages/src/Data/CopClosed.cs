@@ -17,7 +17,7 @@ namespace Veldadex.Messages.Data {
         public byte Sides                   {get;}
         public bool DstFront                => (Sides & 0b00000001) == 0b00000001;
         public bool DstRear                 => (Sides & 0b00000010) == 0b00000010;
-        public bool DstUndefinded           => (Sides & 0b00000100) == 0b00000100;
+        public bool DstUndefined           => (Sides & 0b00000100) == 0b00000100;
         public bool SrcFront                => (Sides & 0b00001000) == 0b00001000;
         public bool SrcRear                 => (Sides & 0b00010000) == 0b00010000;
         public bool SrcUndefined            => (Sides & 0b00100000) == 0b00100000;
@@ -34,7 +34,7 @@ namespace Veldadex.Messages.Data {
             Reserved            = buffer[offset + 5];
             // The 16 bytes are read as little-endian two's complement, so a set top bit in the
             // last byte produces a negative UserId.
-            UserId              = new BigInteger(buffer.ToList().GetRange((int)offset + 6, 16).ToArray());
+            UserId              = new BigInteger(buffer.ToList().GetRange(offset + 6, 16).ToArray());
             Sides               = buffer[offset + 22];
         }
         /// <summary>

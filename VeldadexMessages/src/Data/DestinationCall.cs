@@ -29,13 +29,13 @@ namespace Veldadex.Messages.Data
     public byte Lifts { get; set; }
 
     public DestinationCall()
-      : base(AppMsgType.DopGlobalDefaultMask, VeldadexAppId.DestinationCall, VeldadexMessageType.DestinationCall) { }
+      : base(AppMsgType.DestinationCall, VeldadexAppId.DestinationCall, VeldadexMessageType.DestinationCall) { }
 
     /// <summary>
     /// The 128-bit user id packs userId into the high 64 bits and cardNum into the low 64 bits.
     /// </summary>
     public DestinationCall(byte terminalId, ushort destCallType, byte callState, uint userId, long cardNum, byte sourceFloor, byte sourceSide, byte destFloor, byte destSide, byte noOfPassengers, byte lifts)
-      : base(AppMsgType.DopGlobalDefaultMask, VeldadexAppId.DestinationCall, VeldadexMessageType.DestinationCall)
+      : base(AppMsgType.DestinationCall, VeldadexAppId.DestinationCall, VeldadexMessageType.DestinationCall)
     {
       TerminalId = terminalId;
       DestCallType = destCallType;
@@ -58,7 +58,7 @@ namespace Veldadex.Messages.Data
     /// least offset + 27 bytes.
     /// </summary>
     public DestinationCall(byte[] buffer, int offset = 20)
-      : base(AppMsgType.DopGlobalDefaultMask, VeldadexAppId.DestinationCall, VeldadexMessageType.DestinationCall)
+      : base(AppMsgType.DestinationCall, VeldadexAppId.DestinationCall, VeldadexMessageType.DestinationCall)
     {
       TerminalId = System.BitConverter.ToUInt16(buffer, offset);
       DestCallType = System.BitConverter.ToUInt16(buffer, offset + 2);

@@ -60,10 +60,10 @@ namespace Veldadex.Messages.Data
           NumberOfFloors = (ushort)floorNo;
         }
 
-        AccessMasks[floorNo - 1] = (uint)((srAllowed ? 1 << 4 : 0) |
-                                          (sfAllowed ? 1 << 3 : 0) |
-                                          (drAllowed ? 1 << 1 : 0) |
-                                          (dfAllowed ? 1 << 0 : 0));
+        AccessMasks[floorNo - 1] = (uint)((srAllowed ? (int)DopSides.SrcRear : 0) |
+                                          (sfAllowed ? (int)DopSides.SrcFront : 0) |
+                                          (drAllowed ? (int)DopSides.DstRear : 0) |
+                                          (dfAllowed ? (int)DopSides.DstFront : 0));
       }
     }
 

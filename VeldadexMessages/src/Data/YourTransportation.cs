@@ -15,11 +15,10 @@ namespace Veldadex.Messages.Data
     {
         #region Constructors
         /// <summary>
-        /// Only a decoding constructor exists; CopGlobalDefaultMask has the value 2, the same as
-        /// YourTransportation.
+        /// Only a decoding constructor exists.
         /// </summary>
         public YourTransportation(byte[] buffer, int offset = 20)
-            : base(AppMsgType.CopGlobalDefaultMask, VeldadexAppId.DestinationCall, VeldadexMessageType.DestinationCall)
+            : base(AppMsgType.YourTransportation, VeldadexAppId.DestinationCall, VeldadexMessageType.DestinationCall)
         {
             // Variables
             TerminalId = System.BitConverter.ToUInt16(buffer, offset);

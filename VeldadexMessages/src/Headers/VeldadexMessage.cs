@@ -36,10 +36,10 @@ namespace Veldadex.Messages.Headers {
                     switch (Header.MsgType) {
                         case VeldadexMessageType.DestinationCall:
                             SubHeader = new VeldadexMsgSubHeader1(buffer);
-                            // Only CopGlobalDefaultMask and the controller's acks get a data
+                            // Only YourTransportation and the controller's acks get a data
                             // object here; any other app type leaves DataMsg null.
                             switch ((SubHeader as VeldadexMsgSubHeader1).AppMsgType) {
-                                case AppMsgType.CopGlobalDefaultMask:
+                                case AppMsgType.YourTransportation:
                                     DataMsg = new YourTransportation(buffer);
                                     break;
 
@@ -203,11 +203,11 @@ namespace Veldadex.Messages.Headers {
                             // Under DestinationCall the same enum values are shown with
                             // destination-call names.
                             switch (AppMessageType()) {
-                                case AppMsgType.DopGlobalDefaultMask:
+                                case AppMsgType.DestinationCall:
                                     result = "DestinationCall";
                                     break;
 
-                                case AppMsgType.CopGlobalDefaultMask:
+                                case AppMsgType.YourTransportation:
                                     result = "YourTransportation";
                                     break;
 
@@ -293,7 +293,7 @@ namespace Veldadex.Messages.Headers {
                 if (DataMsg.MessageType == VeldadexMessageType.HeartBeat) {
                     result.AddRange(SubHeader == null ? VeldadexMsgSubHeader3.CreateSubHeader3() : SubHeader.ToByteArray());
                 }
-                else if (DataMsg.MessageType == VeldadexMessageType.DestinationCall && DataMsg.AppMsgType == AppMsgType.DopGlobalDefaultMask) {
+                else if (DataMsg.MessageType == VeldadexMessageType.DestinationCall && DataMsg.AppMsgType == AppMsgType.DestinationCall) {
                     result.AddRange(SubHeader == null ? 
                         VeldadexMsgSubHeader1.CreateSubHeader1(DataMsg.AppMsgType, _messageId, minorVersion: 0) : 
                         SubHeader.ToByteArray());
@@ -323,10 +323,10 @@ namespace Veldadex.Messages.Headers {
                             // The cast below assumes that every non-heartbeat message has a Sub
                             // Header 1.
                             var subHeader = SubHeader as VeldadexMsgSubHeader1;
-                            var appMsgType = (SubHeader as VeldadexMsgSubHeader1).AppMsgType;
+                            var appMsgType = subHeader.AppMsgType;
                             switch (appMsgType) {
-                                case AppMsgType.DopGlobalDefaultMask:
-                                case AppMsgType.CopGlobalDefaultMask:
+                                case AppMsgType.DestinationCall:
+                                case AppMsgType.YourTransportation:
                                     result = $"[{((RcgifAppMsgType)appMsgType).ToString(),-21}] ({subHeader.RespId}/{subHeader.MsgId}) {DataMsg.ToString()}";
                                     break;
                             }
@@ -337,7 +337,7 @@ namespace Veldadex.Messages.Headers {
                         if (Header.MsgType == VeldadexMessageType.HeartBeat) result = $"[{"Heartbeat-AC",-21}]\r\n";
                         else {
                             var subHeader = SubHeader as VeldadexMsgSubHeader1;
-                            var appMsgType = (SubHeader as VeldadexMsgSubHeader1).AppMsgType;
+                            var appMsgType = subHeader.AppMsgType;
                             switch (appMsgType) {
                                 case AppMsgType.DopClosed:
                                 case AppMsgType.DopMessage:

@@ -35,7 +35,7 @@ namespace Veldadex.Messages.Headers {
         }
 
         public static byte[] CreateMsgHeader(Data.VeldadexDataMessage dataMsg) {
-            var message = new List<byte>() { (byte)0x81 };
+            var message = new List<byte>() { (byte)ByteOrder.LittleEndian };
 
             var msgSize = MessageHeaderSize;
             var subHeaderSize = (uint)0;
