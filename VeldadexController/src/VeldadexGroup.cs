@@ -190,8 +190,8 @@ namespace Veldadex.Controller
             
             if (msgId > 0)  //Check for response to an outstanding command, and update pending message queue
             {
-                // Only StatusResponse replies are matched against the pending
-                // queue. All other messages skip the queue and go straight to subscribers.
+                // Only StatusResponse replies are matched against the pending queue. All other
+                // messages skip the queue and go straight to subscribers.
                 if (msg.AppMessageType() == AppMsgType.StatusResponse)
                 {
                     // The lookup, the status update and the removal all run under the same lock
@@ -256,8 +256,8 @@ namespace Veldadex.Controller
 
             if (msgId > 0)  //Check for response to an outstanding command, and update pending message queue
             {
-                // Only StatusResponse replies are matched against the Rcgif pending queue, which is kept
-                // apart from the main queue.
+                // Only StatusResponse replies are matched against the Rcgif pending queue, which
+                // is kept apart from the main queue.
                 if (msg.AppMessageType() == AppMsgType.StatusResponse)
                 {
                     // This shares the lock TransmitRcgifMsg uses, so the add and the match of one

@@ -17,7 +17,7 @@ namespace Veldadex.Messages.Data {
         public byte Sides                   {get;}
         public bool DstFront                => (Sides & 0b00000001) == 0b00000001;
         public bool DstRear                 => (Sides & 0b00000010) == 0b00000010;
-        public bool DstUndefined           => (Sides & 0b00000100) == 0b00000100;
+        public bool DstUndefined            => (Sides & 0b00000100) == 0b00000100;
         public bool SrcFront                => (Sides & 0b00001000) == 0b00001000;
         public bool SrcRear                 => (Sides & 0b00010000) == 0b00010000;
         public bool SrcUndefined            => (Sides & 0b00100000) == 0b00100000;
